@@ -4098,7 +4098,7 @@ public class CvAI : MonoBehaviour
         Rpc("UpdateStateRPC", RpcTarget.All, (int)s);
     }
 
-    internal void SendHold(int viewID, Vector3 local)
+    internal void SendHold(int viewID, Vector3 local = default)
     {
         if (IsHost)
         {
@@ -5496,5 +5496,6 @@ public class CvAI : MonoBehaviour
         Despawn,
         Linger,
         Hide,
+        Off,
     }
 }
