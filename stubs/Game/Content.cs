@@ -293,6 +293,7 @@ public static class LevelContent
 		hurt.AddComponent<SphereCollider>().isTrigger = true;
 		t.hurtCollider = hurt.AddComponent<HurtCollider>();
 		t.hurtCollider.playerDamage = 0; t.hurtCollider.enemyDamage = 10;
+		hurt.SetActive(false);
 		p.tumble = t;
 
 		GameObject grabber = Child(g, "Grabber");

@@ -205,9 +205,11 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.Events
 {
+	[Serializable]
 	public class UnityEvent
 	{
-		readonly List<Action> listeners = new();
+		// Listeners added at run time are not part of a copy.
+		[NonSerialized] readonly List<Action> listeners = new();
 		public void AddListener(Action a) => listeners.Add(a);
 		public void RemoveListener(Action a) => listeners.Remove(a);
 		public void Invoke() { foreach (Action a in listeners.ToArray()) a(); }
@@ -307,8 +309,10 @@ namespace UnityEngine.AI
 		public bool Warp(Vector3 p) { transform.position = new Vector3(p.x, 0f, p.z); velocity = Vector3.zero; return true; }
 		public void Move(Vector3 offset) => transform.position += offset;
 
-		void Update()
+		// The engine moves its agents after the scripts' Update.
+		internal void Tick()
 		{
+			if (!enabled) return;
 			if (!target.HasValue || isStopped) { velocity = Vector3.zero; return; }
 			Vector3 here = transform.position, to = target.Value - Flat(here);
 			float dist = to.magnitude;

@@ -196,7 +196,7 @@ namespace UnityEngine
 			c && c.enabled && c.gameObject.activeInHierarchy && (mask & 1 << c.gameObject.layer) != 0 && (!c.isTrigger || q == QueryTriggerInteraction.Collide);
 
 		static IEnumerable<Collider> All(int mask, QueryTriggerInteraction q) =>
-			Engine.AllObjects().SelectMany(g => g.GetComponents<Collider>()).Where(c => Hits(c, mask, q));
+			Engine.Components<Collider>(true).Where(c => Hits(c, mask, q));
 
 		static bool Floor(int mask) => (mask & 1) != 0;
 
@@ -290,7 +290,7 @@ namespace UnityEngine
 		/// <summary>One fixed step: every body moves, then touching bodies get their collision messages.</summary>
 		internal static void Simulate(float dt)
 		{
-			Rigidbody[] bodies = Engine.AllObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<Rigidbody>()).ToArray();
+			Rigidbody[] bodies = Engine.Components<Rigidbody>(true);
 			foreach (Rigidbody b in bodies) b.Integrate(dt);
 			HashSet<(Rigidbody, Rigidbody)> now = new();
 			var shapes = bodies.Select(b => (b, cols: b.Colliders().ToArray())).Where(x => x.cols.Length > 0).ToArray();
