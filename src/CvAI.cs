@@ -2195,6 +2195,14 @@ public class CvAI : MonoBehaviour
         Vector3 target = CarryTarget;
         float distance = Vector3.Distance(Flat(Pos), Flat(target));
         CarryAccidents(held, distance);
+        // A carry meant to break fumbles once its cooldown is over, within its break distance of
+        // the drop (near the drop: within 4 m).
+        if (Careless && stateClock > accidentCooldown && distance < (breakNearCart ? 4f : breakAtDistance))
+        {
+            StartSmash(false);
+            UpdateState(State.Smash);
+            return;
+        }
         if (distance > 1.9f && !placing)
         {
             bool careless = Careless;

@@ -340,7 +340,10 @@ public static class LevelContent
 	{
 		PhysGrabObject o = Item("Cart", at, new Vector3(1.4f, 0.9f, 1.8f), 8f);
 		PhysGrabCart cart = o.gameObject.AddComponent<PhysGrabCart>();
-		cart.inCart = Child(o.gameObject, "In Cart", new Vector3(0f, 0.3f, 0f)).transform;
+		// In Cart lies on the cart's bed (the floor: bodies pass through one another); its trigger box is the inside.
+		cart.inCart = Child(o.gameObject, "In Cart", new Vector3(0f, -0.45f, 0f)).transform;
+		BoxCollider inside = cart.inCart.gameObject.AddComponent<BoxCollider>();
+		inside.isTrigger = true; inside.center = new Vector3(0f, 0.4f, 0f); inside.size = new Vector3(1.2f, 0.8f, 1.6f);
 		o.gameObject.SetActive(true);
 		return cart;
 	}

@@ -74,11 +74,12 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
 	{
 		if (!rb) return;
 		Vector3 v = rb.linearVelocity;
-		// A sudden stop of more than 3 m/s is a hard impact.
+		// A sudden stop of more than 3 m/s is a hard impact; a throw that speeds it up is none.
 		float change = (previousVelocityRaw - v).magnitude;
+		bool slowed = v.sqrMagnitude < previousVelocityRaw.sqrMagnitude;
 		previousPreviousVelocityRaw = previousVelocityRaw;
 		previousVelocityRaw = v;
-		if (change > 3f) Impact(change);
+		if (change > 3f && slowed) Impact(change);
 		PhysGrabCart cart = PhysGrabCart.Containing(transform.position);
 		inCart = cart;
 		currentCart = cart;
@@ -122,14 +123,13 @@ public class ValuableObject : MonoBehaviour
 	}
 }
 
-/// <summary>The cart: what lies inside its inCart volume counts as in the cart.</summary>
+/// <summary>The cart: what lies inside its inCart volume (the box on inCart) counts as in the cart.</summary>
 public class PhysGrabCart : MonoBehaviour
 {
 	public Transform inCart;
-	public Vector3 inCartSize = new(1.2f, 0.8f, 1.6f);
 
 	internal static PhysGrabCart Containing(Vector3 p) =>
-		FindObjectsOfType<PhysGrabCart>().FirstOrDefault(c => c.inCart && new Bounds(c.inCart.position, c.inCartSize).Contains(p));
+		FindObjectsOfType<PhysGrabCart>().FirstOrDefault(c => c.inCart && c.inCart.GetComponent<BoxCollider>() is BoxCollider box && box.bounds.Contains(p));
 }
 
 public class PhysGrabHinge : MonoBehaviour { }
