@@ -5087,6 +5087,8 @@ public class CvAI : MonoBehaviour
         // s lob, 3 m gives 0.6 s.
         hands.Throw(Lob(held.centerPoint, target, Mathf.Clamp(dist / 9f, 0.6f, 1.2f)), false);
         Forget(held, 90f);
+        // His own grenade is already run from; DangerTick must not take it back.
+        handledGrenades.Add(g);
         CvPlugin.Debug("[Ctrl+V] grenade: thrown");
         RunFrom(target);
     }

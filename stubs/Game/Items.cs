@@ -361,7 +361,8 @@ public class ItemMeleeWhip : MonoBehaviour
 	public void StateSet(State s, bool sync)
 	{
 		currentState = s;
-		whip.out_ = s != State.Idle;
+		// The cord goes out with the cast; a backswing only draws the arm back.
+		whip.out_ = s != State.Idle && s != State.Backswing;
 	}
 
 	/// <summary>Shortens a cast that would pass through the level; false when nothing is left of it.</summary>
