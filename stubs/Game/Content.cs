@@ -48,7 +48,11 @@ public static class LevelContent
 		GameObject g = new(name);
 		switch (name)
 		{
-			case "Game Director": g.AddComponent<GameDirector>(); break;
+			case "Game Director":
+				GameDirector gd = g.AddComponent<GameDirector>();
+				gd.CameraShake = Child(g, "Camera Shake").AddComponent<CameraShake>();
+				gd.CameraImpact = Child(g, "Camera Impact").AddComponent<CameraShake>();
+				break;
 			case "Level Generator": g.AddComponent<LevelGenerator>(); break;
 			case "Valuable Director": g.AddComponent<ValuableDirector>(); break;
 			case "Round Director": g.AddComponent<RoundDirector>(); break;
@@ -168,7 +172,9 @@ public static class LevelContent
 		visuals.AddComponent<EnemyHunterAnim>();
 		visuals.AddComponent<Animator>();
 		visuals.AddComponent<ParentConstraint>();
-		Child(visuals, "Mesh Body", new Vector3(0f, 1f, 0f)).AddComponent<MeshRenderer>().sharedMaterial = Mat("Hunter Casing", "_ColorOverlay", "_ColorOverlayAmount");
+		Material casing = Mat("Hunter Casing", "_ColorOverlayAmount");
+		casing.SetColor("_ColorOverlay", Color.white);
+		Child(visuals, "Mesh Body", new Vector3(0f, 1f, 0f)).AddComponent<MeshRenderer>().sharedMaterial = casing;
 		GameObject always = Child(root, "Always Active");
 		always.AddComponent<EnemyHunterAlwaysActive>();
 		foreach (string e in new[] { "Shoot Effect", "Hit Effect", "Teleport Effect" }) Child(always, e);
@@ -265,11 +271,13 @@ public static class LevelContent
 		v.playerAvatarRightArm = right;
 		PlayerAvatarLeftArm left = vis.AddComponent<PlayerAvatarLeftArm>();
 		left.leftArmTransform = Child(topSide, "Left Arm", new Vector3(-0.25f, 0.35f, 0f)).transform;
-		GameObject torch = Child(left.leftArmTransform.gameObject, "Flashlight", new Vector3(0f, 0f, 0.3f));
-		torch.AddComponent<FlashlightTilt>();
-		FlashlightController fc = g.AddComponent<FlashlightController>();
-		fc.FollowTransformClient = torch.transform;
-		fc.spotlight = torch.AddComponent<Light>();
+		// The torch is its own object beside the visuals, following a point in the left hand.
+		GameObject torch = Child(g, "Flashlight");
+		FlashlightController fc = torch.AddComponent<FlashlightController>();
+		fc.FollowTransformClient = Child(left.leftArmTransform.gameObject, "Flashlight Follow", new Vector3(0f, 0f, 0.3f)).transform;
+		fc.mesh = Child(torch, "Mesh").AddComponent<MeshRenderer>();
+		fc.mesh.gameObject.AddComponent<FlashlightTilt>();
+		fc.spotlight = Child(torch, "Spot").AddComponent<Light>();
 		p.flashlightController = fc;
 
 		GameObject vt = Child(g, "Vision Target", new Vector3(0f, 1.5f, 0f));
