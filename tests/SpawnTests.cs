@@ -82,7 +82,8 @@ public class SpawnTests
 		Assert.True(Host.RunUntil(() => Host.Logged("Wander -> Linger"), 40f));
 		Vector3 there = ai.enemy.Rigidbody.transform.position;
 		Assert.True(Vector3.Distance(start, there) > 3f);
-		Assert.Contains(SemiFunc.LevelPointsGetAll(), p => Vector3.Distance(new Vector3(there.x, 0f, there.z), p.transform.position) < 1.5f);
+		// He heads for a spot up to 2 m off a point and stops within 1.2 m of that spot.
+		Assert.Contains(SemiFunc.LevelPointsGetAll(), p => Vector3.Distance(new Vector3(there.x, 0f, there.z), p.transform.position) < 3.2f);
 		Assert.True(Host.RunUntil(() => Host.Logged("Linger -> Wander"), 30f));
 	}
 }

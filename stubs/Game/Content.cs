@@ -48,7 +48,7 @@ public static class LevelContent
 		GameObject g = new(name);
 		switch (name)
 		{
-			case "Game Director": g.AddComponent<GameDirector>(); break;
+			case "Game Director": GameDirector gd = g.AddComponent<GameDirector>(); gd.CameraShake = g.AddComponent<CameraShake>(); gd.CameraImpact = g.AddComponent<CameraShake>(); break;
 			case "Level Generator": g.AddComponent<LevelGenerator>(); break;
 			case "Valuable Director": g.AddComponent<ValuableDirector>(); break;
 			case "Round Director": g.AddComponent<RoundDirector>(); break;

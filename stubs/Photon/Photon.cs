@@ -68,7 +68,10 @@ namespace Photon.Pun
 	{
 		static int nextId = 1000;
 		public int ViewID = ++nextId;
-		public Player Owner => PhotonNetwork.MasterClient;
+		Player owner;
+		/// <summary>The peer the view belongs to: the master's unless handed to another peer.</summary>
+		public Player Owner => owner ?? PhotonNetwork.MasterClient;
+		public void TransferOwnership(Player newOwner) => owner = newOwner;
 		public bool IsMine => PhotonNetwork.IsMasterClient;
 
 		public static PhotonView Find(int id) =>
