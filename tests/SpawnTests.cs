@@ -82,7 +82,8 @@ public class SpawnTests
 		Assert.True(Host.RunUntil(() => Host.Logged("Wander -> Linger"), 40f));
 		Vector3 there = ai.enemy.Rigidbody.transform.position;
 		Assert.True(Vector3.Distance(start, there) > 3f);
-		Assert.Contains(SemiFunc.LevelPointsGetAll(), p => Vector3.Distance(new Vector3(there.x, 0f, there.z), p.transform.position) < 1.5f);
+		// He aims within 2 m of a level point and lingers once within 1.2 m of his aim.
+		Assert.Contains(SemiFunc.LevelPointsGetAll(), p => Vector3.Distance(new Vector3(there.x, 0f, there.z), p.transform.position) < 3.3f);
 		Assert.True(Host.RunUntil(() => Host.Logged("Linger -> Wander"), 30f));
 	}
 }

@@ -292,7 +292,7 @@ public static class LevelContent
 		GameObject hurt = Child(tumble, "Hurt Collider");
 		hurt.AddComponent<SphereCollider>().isTrigger = true;
 		t.hurtCollider = hurt.AddComponent<HurtCollider>();
-		t.hurtCollider.playerDamage = 0; t.hurtCollider.enemyDamage = 10;
+		t.hurtCollider.playerDamage = 10; t.hurtCollider.enemyDamage = 10;
 		hurt.SetActive(false);
 		p.tumble = t;
 

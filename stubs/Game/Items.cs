@@ -208,7 +208,7 @@ public class ItemGun : MonoBehaviour
 	}
 }
 
-/// <summary>Hurts the players it touches by playerDamage, and the enemies it touches through EnemyHurt.</summary>
+/// <summary>Hurts the players it touches (not its own) by playerDamage, and the enemies it touches through EnemyHurt.</summary>
 public class HurtCollider : MonoBehaviour
 {
 	public int playerDamage = 10, enemyDamage = 10;
@@ -223,13 +223,16 @@ public class HurtCollider : MonoBehaviour
 		Collider own = GetComponent<Collider>();
 		if (!own || !own.enabled) return;
 		Bounds b = own.bounds;
+		PlayerAvatar self = GetComponentInParent<PlayerAvatar>();
 		foreach (PlayerAvatar p in SemiFunc.PlayerGetList())
-			if (p && p.playerHealth && playerDamage > 0 && Touches(b, p.gameObject) && Ready(p))
+			if (p && p != self && p.playerHealth && playerDamage > 0 && Touches(b, p.gameObject) && Ready(p))
 			{
 				p.playerHealth.Hurt(playerDamage, false);
 				hurtPlayers.Add(p);
 			}
-		if (EnemyDirector.instance)
+		// A tumble whose enemy hurt is overridden hurts no enemy.
+		PlayerTumble tumble = GetComponentInParent<PlayerTumble>();
+		if (EnemyDirector.instance && (!tumble || Time.time > tumble.enemyHurtUntil))
 			foreach (EnemyParent ep in EnemyDirector.instance.enemiesSpawned)
 				if (ep && ep.Enemy && ep.Enemy != enemyHost && ep.Enemy.Rigidbody && Touches(b, ep.Enemy.Rigidbody.gameObject) && Ready(ep.Enemy))
 					EnemyHurt(ep.Enemy);

@@ -82,6 +82,8 @@ public class PlayerTumble : MonoBehaviour
 	{
 		isTumbling = on;
 		if (playerAvatar) playerAvatar.isTumbling = on;
+		// A tumbling player is a loose body; standing, it is carried by the player.
+		if (rb) rb.isKinematic = !on;
 		// Only a tumbling player's body hurts what it hits.
 		if (hurtCollider) hurtCollider.gameObject.SetActive(on);
 		if (on && tumbleUntil < Time.time) tumbleUntil = Time.time + 1f;
