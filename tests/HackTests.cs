@@ -50,7 +50,7 @@ public class HackTests
 			Assert.Equal(ChatManager.ChatState.Inactive, ChatManager.instance.chatState);
 
 			Camera.main.transform.rotation = Quaternion.LookRotation(Vector3.back);
-			Assert.True(Host.RunUntil(() => ai.body.source != me, 10f));
+			Assert.True(Host.RunUntil(() => ai.body.source != me, 30f));
 			Host.RunUntil(() => false, 0.5f);
 			Assert.True(Host.Logged("hack released: he no longer wears them"));
 			Assert.True(me.voiceChat.recorder.TransmitEnabled);

@@ -8,7 +8,8 @@ using CtrlV;
 using UnityEngine;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One collection, so the tests run one at a time in the same order every run.
+[assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly, DisableTestParallelization = true)]
 
 namespace Tests;
 
@@ -32,6 +33,8 @@ static class Host
 		CvPlugin.DebugLogging.Value = true;
 		CvPlugin.WarmupMin.Value = warmup;
 		CvPlugin.WarmupMax.Value = warmup;
+		// Each level rolls the same numbers, whichever tests ran before it.
+		UnityEngine.Random.InitState(1);
 		LevelContent.Load();
 		LevelContent.AddLevelPoints();
 		Log.Clear();
