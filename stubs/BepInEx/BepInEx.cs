@@ -150,7 +150,6 @@ namespace BepInEx.Logging
 		public void LogInfo(object o) => Write("Info", o);
 		public void LogWarning(object o) => Write("Warning", o);
 		public void LogError(object o) => Write("Error", o);
-		public void LogDebug(object o) => Write("Debug", o);
 	}
 
 	/// <summary>The loader's log: every line goes to the console and to <see cref="Listeners"/>.</summary>

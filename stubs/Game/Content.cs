@@ -451,26 +451,4 @@ public static class LevelContent
 				first = false;
 			}
 	}
-
-	/// <summary>A box of the level (a wall, a step or a crate) on the floor, on the Default layer.</summary>
-	public static GameObject AddBlock(Vector3 center, Vector3 size)
-	{
-		GameObject g = new("Block");
-		g.layer = Default;
-		g.transform.position = center;
-		g.AddComponent<BoxCollider>().size = size;
-		return g;
-	}
-
-	/// <summary>A death pit: a hurt collider marked as one, sunk into the floor.</summary>
-	public static HurtCollider AddPit(Vector3 center, Vector3 size)
-	{
-		GameObject g = new("Death Pit");
-		g.transform.position = center;
-		BoxCollider c = g.AddComponent<BoxCollider>();
-		c.size = size; c.isTrigger = true;
-		HurtCollider h = g.AddComponent<HurtCollider>();
-		h.deathPit = true; h.playerDamage = 999;
-		return h;
-	}
 }

@@ -56,7 +56,7 @@ public class RoomVolumeCheck : MonoBehaviour
 /// <summary>Watches its body's speed; a hard hit breaks a valuable (it loses value) unless it is indestructible.</summary>
 public class PhysGrabObjectImpactDetector : MonoBehaviour
 {
-	public bool inCart, isIndestructible, destroyDisable;
+	public bool inCart, isIndestructible;
 	public PhysGrabCart currentCart;
 	public Vector3 previousVelocityRaw, previousPreviousVelocityRaw;
 	public int breaks;
@@ -212,7 +212,7 @@ public class ItemGun : MonoBehaviour
 public class HurtCollider : MonoBehaviour
 {
 	public int playerDamage = 10, enemyDamage = 10;
-	public float hitSpread = 180f, playerTumbleForce, playerTumbleTime, enemyStun;
+	public float hitSpread = 180f, playerTumbleForce, playerTumbleTime;
 	public bool deathPit;
 	public Enemy enemyHost;
 	public readonly List<PlayerAvatar> hurtPlayers = new();

@@ -57,16 +57,9 @@ public class LevelGenerator : MonoBehaviour
 public class LevelPoint : MonoBehaviour
 {
 	public bool Truck, inStartRoom;
-	public RoomVolume Room;
-	public List<LevelPoint> ConnectedPoints = new();
 }
 
-public class RoomVolume : MonoBehaviour
-{
-	public bool Truck, Extraction;
-}
-
-public class ExtractionPoint : MonoBehaviour { }
+public class RoomVolume : MonoBehaviour { }
 
 public class ValuableDirector : MonoBehaviour
 {
@@ -79,8 +72,7 @@ public class RoundDirector : MonoBehaviour
 {
 	public static RoundDirector instance;
 	public List<GameObject> extractionPointList = new();
-	public ExtractionPoint extractionPointCurrent;
-	public bool extractionPointActive, allExtractionPointsCompleted;
+	public bool allExtractionPointsCompleted;
 	private void Awake() { instance = this; }
 }
 
@@ -281,7 +273,6 @@ public class Sound
 {
 	public AudioClip[] Sounds = System.Array.Empty<AudioClip>();
 	public AudioSource Source;
-	public float Volume = 1f;
 	public readonly List<Vector3> played = new();
 	public AudioSource Play(Vector3 at, float volume = 1f, float pitch = 1f, float falloff = 1f, float spread = 1f)
 	{

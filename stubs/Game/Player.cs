@@ -12,7 +12,7 @@ public class PlayerAvatar : MonoBehaviour
 	public static PlayerAvatar instance;
 	public string playerName = "";
 	public string steamID = "";
-	public bool isLocal, isDisabled, deadSet, isTumbling, isCrouching, isCrawling, isSprinting;
+	public bool isLocal, isDisabled, deadSet, isTumbling, isCrouching, isCrawling;
 	public PhotonView photonView;
 	public Rigidbody rb;
 	public PlayerAvatarVisuals playerAvatarVisuals;
@@ -45,7 +45,7 @@ public class PlayerVisionTarget : MonoBehaviour
 
 public class PlayerHealth : MonoBehaviour
 {
-	public int health = 100, maxHealth = 100;
+	public int health = 100;
 	public Gradient healthMaterialColor = new();
 	public Sound hurtOther = new();
 	public PlayerAvatar playerAvatar;
@@ -92,7 +92,6 @@ public class PlayerTumble : MonoBehaviour
 	public void TumbleOverrideTime(float time) => tumbleUntil = Time.time + time;
 	public void OverrideTumbleHold(float time) => holdUntil = Time.time + time;
 	public void OverrideEnemyHurt(float time) => enemyHurtUntil = Time.time + time;
-	public void TumbleSet(bool on, bool playerInput) => TumbleRequest(on, playerInput);
 
 	private void Update()
 	{
@@ -104,7 +103,7 @@ public class PlayerTumble : MonoBehaviour
 public class PlayerController : MonoBehaviour
 {
 	public static PlayerController instance;
-	public float EnergyStart = 40f, EnergyCurrent = 40f, EnergySprintDrain = 1f, sprintRechargeAmount = 2f;
+	public float EnergyStart = 40f, EnergySprintDrain = 1f, sprintRechargeAmount = 2f;
 	public PlayerAvatar playerAvatarScript;
 	private void Awake() { instance = this; }
 }
@@ -176,10 +175,8 @@ public class PhysGrabber : MonoBehaviour
 
 public class PhysGrabBeam : MonoBehaviour
 {
-	public Material greenScreenMaterial;
 	public LineRenderer lineRenderer;
 	public Material lineMaterial;
-	public AnimationCurve beamCurve = new();
 	public Vector2 scrollSpeed = new(5f, 0f), originalScrollSpeed;
 }
 
@@ -224,7 +221,6 @@ public class FlashlightController : MonoBehaviour
 	public Behaviour halo;
 	public MeshRenderer mesh, meshShadows;
 	public Transform hideTransform;
-	public bool LightActive;
 }
 
 public class FlashlightTilt : MonoBehaviour { }

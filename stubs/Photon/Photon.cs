@@ -15,7 +15,6 @@ namespace Photon.Realtime
 	{
 		public int ActorNumber { get; }
 		public bool IsMasterClient { get; }
-		public string NickName { get; set; }
 		public Player(int actor, bool master) { ActorNumber = actor; IsMasterClient = master; }
 	}
 }
@@ -72,7 +71,6 @@ namespace Photon.Pun
 		/// <summary>The peer the view belongs to: the master's unless handed to another peer.</summary>
 		public Player Owner => owner ?? PhotonNetwork.MasterClient;
 		public void TransferOwnership(Player newOwner) => owner = newOwner;
-		public bool IsMine => PhotonNetwork.IsMasterClient;
 
 		public static PhotonView Find(int id) =>
 			UnityEngine.Object.FindObjectsOfType<PhotonView>().FirstOrDefault(v => v.ViewID == id);

@@ -84,14 +84,7 @@ namespace UnityEngine
 		}
 		public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) => Angle(a, b) * MathF.Sign(Dot(axis, Cross(a, b)));
 		public static Vector3 ClampMagnitude(Vector3 v, float m) => v.sqrMagnitude > m * m ? v.normalized * m : v;
-		public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(d, n) * n;
 		public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => Lerp(a, b, t);
-	}
-
-	public struct Vector4
-	{
-		public float x, y, z, w;
-		public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 	}
 
 	public struct Quaternion
@@ -196,7 +189,6 @@ namespace UnityEngine
 			return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).Norm();
 		}
 		public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-		public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 		public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, t);
 		public static Quaternion RotateTowards(Quaternion a, Quaternion b, float maxDegrees)
 		{
@@ -213,7 +205,6 @@ namespace UnityEngine
 		public static Color white => new(1f, 1f, 1f);
 		public static Color black => new(0f, 0f, 0f);
 		public static Color red => new(1f, 0f, 0f);
-		public static Color clear => new(0f, 0f, 0f, 0f);
 		public static Color Lerp(Color x, Color y, float t)
 		{
 			t = Mathf.Clamp01(t);
@@ -270,7 +261,6 @@ namespace UnityEngine
 		public const float Deg2Rad = PI / 180f;
 		public const float Rad2Deg = 180f / PI;
 		public const float Epsilon = float.Epsilon;
-		public const float Infinity = float.PositiveInfinity;
 		public static float Abs(float f) => MathF.Abs(f);
 		public static int Abs(int i) => Math.Abs(i);
 		public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -283,8 +273,6 @@ namespace UnityEngine
 		public static float Exp(float f) => MathF.Exp(f);
 		public static float Pow(float f, float p) => MathF.Pow(f, p);
 		public static float Floor(float f) => MathF.Floor(f);
-		public static int FloorToInt(float f) => (int)MathF.Floor(f);
-		public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
 		public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
 		public static float Min(float a, float b) => a < b ? a : b;
 		public static float Min(params float[] v) => v.Min();
@@ -302,8 +290,6 @@ namespace UnityEngine
 		public static float Repeat(float t, float len) => Clamp(t - MathF.Floor(t / len) * len, 0f, len);
 		public static float SmoothStep(float a, float b, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return b * t + a * (1f - t); }
 		public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1e-6f);
-		public static float DeltaAngle(float a, float b) { float d = Repeat(b - a, 360f); return d > 180f ? d - 360f : d; }
-		public static float MoveTowardsAngle(float a, float b, float d) { float dl = DeltaAngle(a, b); return -d < dl && dl < d ? b : MoveTowards(a, a + dl, d); }
 
 		// Smooth gradient noise in [0, 1].
 		public static float PerlinNoise(float x, float y)
@@ -334,8 +320,6 @@ namespace UnityEngine
 			}
 		}
 		public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
-		public static Vector2 insideUnitCircle { get { float a = Range(0f, 2f * MathF.PI), r = MathF.Sqrt(value); return new(r * MathF.Cos(a), r * MathF.Sin(a)); } }
-		public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
 	}
 
 	[Serializable]

@@ -29,12 +29,8 @@ namespace UnityEngine
 		public float GetFloat(string n) => props.TryGetValue(n, out object v) && v is float f ? f : 0f;
 		public void SetColor(string n, Color v) => props[n] = v;
 		public Color GetColor(string n) => props.TryGetValue(n, out object v) && v is Color c ? c : default;
-		public void SetInt(string n, int v) => props[n] = (float)v;
 		public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 		public Vector2 mainTextureOffset { get => props.TryGetValue("_MainTex_ST", out object v) ? (Vector2)v : Vector2.zero; set => props["_MainTex_ST"] = value; }
-		public int renderQueue;
-		public void EnableKeyword(string k) => props["kw:" + k] = 1f;
-		public void DisableKeyword(string k) => props.Remove("kw:" + k);
 	}
 
 	public class Mesh : Object { }
@@ -63,7 +59,6 @@ namespace UnityEngine
 			set { sharedMaterials = value; own = true; }
 		}
 		public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-		public bool forceRenderingOff, isVisible = true;
 		public Bounds bounds => new(transform.position, Vector3.one * 0.2f);
 	}
 	public class MeshRenderer : Renderer { }
@@ -76,7 +71,6 @@ namespace UnityEngine
 		Vector3[] points = new Vector3[2];
 		public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
 		public void SetPosition(int i, Vector3 p) => points[i] = p;
-		public Vector3 GetPosition(int i) => points[i];
 		public LineAlignment alignment;
 		public LineTextureMode textureMode;
 		public bool useWorldSpace = true;
@@ -87,19 +81,17 @@ namespace UnityEngine
 		public int numCapVertices;
 	}
 
-	public enum LightType { Spot, Directional, Point }
 	public class Light : Behaviour
 	{
-		public float intensity = 1f, range = 10f, spotAngle = 30f;
+		public float intensity = 1f, range = 10f;
 		public Color color = Color.white;
-		public LightType type;
 	}
 
 	/// <summary>The camera projects world points into its viewport (a 70 degree, 16:9 view).</summary>
 	public class Camera : Behaviour
 	{
 		public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-		public float fieldOfView = 70f, aspect = 16f / 9f, nearClipPlane = 0.01f, farClipPlane = 300f;
+		public float fieldOfView = 70f, aspect = 16f / 9f;
 		public Vector3 WorldToViewportPoint(Vector3 p)
 		{
 			Vector3 l = transform.InverseTransformDirection(p - transform.position);
@@ -113,15 +105,10 @@ namespace UnityEngine
 	{
 		public bool isPlaying { get; private set; }
 		public int emitted;
-		public struct MainModule { public float startSpeedMultiplier, startSizeMultiplier; public Color startColor; }
-		public struct EmissionModule { public bool enabled; }
-		public MainModule main;
-		public EmissionModule emission;
 		public void Play(bool children = true) { isPlaying = true; foreach (ParticleSystem p in Children(children)) p.isPlaying = true; }
 		public void Stop(bool children, ParticleSystemStopBehavior how) { Stop(children); if (how == ParticleSystemStopBehavior.StopEmittingAndClear) Clear(children); }
 		public void Stop(bool children = true) { isPlaying = false; foreach (ParticleSystem p in Children(children)) p.isPlaying = false; }
 		public void Clear(bool children = true) { emitted = 0; }
-		public void Emit(int n) => emitted += n;
 		IEnumerable<ParticleSystem> Children(bool on) => on ? GetComponentsInChildren<ParticleSystem>(true).Where(p => p != this) : Array.Empty<ParticleSystem>();
 	}
 
@@ -136,19 +123,13 @@ namespace UnityEngine
 		readonly Dictionary<string, object> values = new();
 		public float speed = 1f;
 		public AnimatorCullingMode cullingMode;
-		public bool keepAnimatorStateOnDisable;
-		public RuntimeAnimatorController runtimeAnimatorController;
 		public void SetBool(string n, bool v) => values[n] = v;
-		public bool GetBool(string n) => values.TryGetValue(n, out object v) && v is bool b && b;
 		public void SetFloat(string n, float v) => values[n] = v;
 		public float GetFloat(string n) => values.TryGetValue(n, out object v) && v is float f ? f : 0f;
-		public void SetInteger(string n, int v) => values[n] = v;
 		public void SetTrigger(string n) => values[n] = true;
-		public void ResetTrigger(string n) => values.Remove(n);
 		public void Rebind() => values.Clear();
 		public void Update(float dt) { }
 	}
-	public class RuntimeAnimatorController : Object { }
 
 	public class AudioClip : Object
 	{
@@ -158,7 +139,6 @@ namespace UnityEngine
 		public static AudioClip Create(string name, int samples, int channels, int frequency, bool stream) =>
 			new() { name = name, samples = samples, channels = channels, frequency = frequency, data = new float[samples * channels] };
 		public bool SetData(float[] d, int offset) { Array.Copy(d, 0, data, offset, Math.Min(d.Length, data.Length - offset)); return true; }
-		public bool GetData(float[] d, int offset) { Array.Copy(data, offset, d, 0, Math.Min(d.Length, data.Length - offset)); return true; }
 	}
 
 	public enum AudioRolloffMode { Logarithmic, Linear, Custom }
@@ -168,7 +148,7 @@ namespace UnityEngine
 	{
 		public AudioClip clip;
 		public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f;
-		public bool playOnAwake = true, loop, mute;
+		public bool playOnAwake = true, loop;
 		public AudioRolloffMode rolloffMode;
 		public AudioMixerGroup outputAudioMixerGroup;
 		public readonly List<AudioClip> played = new();
@@ -190,7 +170,6 @@ namespace UnityEngine
 		public Vector2 anchorMin, anchorMax, pivot, sizeDelta, anchoredPosition;
 	}
 
-	public class Font : Object { }
 }
 
 namespace UnityEngine.Rendering
@@ -211,7 +190,6 @@ namespace UnityEngine.Events
 		// Listeners added at run time are not part of a copy.
 		[NonSerialized] readonly List<Action> listeners = new();
 		public void AddListener(Action a) => listeners.Add(a);
-		public void RemoveListener(Action a) => listeners.Remove(a);
 		public void Invoke() { foreach (Action a in listeners.ToArray()) a(); }
 	}
 }
@@ -258,14 +236,13 @@ namespace UnityEngine.AI
 
 	public struct OffMeshLinkData
 	{
-		public Vector3 startPos, endPos;
+		public Vector3 endPos;
 		public bool valid;
 	}
 
 	/// <summary>The walkable surface is the floor at height 0.</summary>
 	public static class NavMesh
 	{
-		public const int AllAreas = -1;
 		public static bool SamplePosition(Vector3 p, out NavMeshHit hit, float maxDistance, int areaMask)
 		{
 			Vector3 on = new(p.x, 0f, p.z);
@@ -290,24 +267,19 @@ namespace UnityEngine.AI
 	/// <summary>Moves its object along the floor toward its destination at its speed.</summary>
 	public class NavMeshAgent : Behaviour
 	{
-		public float speed = 3.5f, acceleration = 8f, angularSpeed = 120f, radius = 0.5f, height = 2f, stoppingDistance, baseOffset;
-		public bool updatePosition = true, updateRotation = true, autoBraking = true, isStopped;
+		public float speed = 3.5f, acceleration = 8f, angularSpeed = 120f, radius = 0.5f, stoppingDistance;
+		public bool updatePosition = true, updateRotation = true, isStopped;
 		public Vector3 velocity;
 		Vector3? target;
-		public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
 		public bool isOnOffMeshLink => false;
 		public OffMeshLinkData currentOffMeshLinkData => default;
 		public bool hasPath => target.HasValue;
-		public bool pathPending => false;
 		public Vector3 destination { get => target ?? transform.position; set => SetDestination(value); }
 		public Vector3 steeringTarget => destination;
-		public Vector3 nextPosition { get => transform.position; set { } }
-		public float remainingDistance => target.HasValue ? Vector3.Distance(Flat(transform.position), Flat(target.Value)) : 0f;
 		static Vector3 Flat(Vector3 v) => new(v.x, 0f, v.z);
 		public bool SetDestination(Vector3 p) { target = new Vector3(p.x, 0f, p.z); return true; }
 		public void ResetPath() { target = null; velocity = Vector3.zero; }
 		public bool Warp(Vector3 p) { transform.position = new Vector3(p.x, 0f, p.z); velocity = Vector3.zero; return true; }
-		public void Move(Vector3 offset) => transform.position += offset;
 
 		// The engine moves its agents after the scripts' Update.
 		internal void Tick()

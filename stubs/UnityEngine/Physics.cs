@@ -10,17 +10,13 @@ namespace UnityEngine
 {
 	public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
 	public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-	public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-	public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
 	[Flags] public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
 
 	public class Rigidbody : Component
 	{
 		public Vector3 linearVelocity, angularVelocity;
 		public float mass = 1f, linearDamping, angularDamping = 0.05f;
-		public bool isKinematic, useGravity = true, detectCollisions = true;
-		public RigidbodyInterpolation interpolation;
-		public CollisionDetectionMode collisionDetectionMode;
+		public bool isKinematic, useGravity = true;
 		public RigidbodyConstraints constraints;
 		Vector3 force, torque;
 
@@ -28,9 +24,6 @@ namespace UnityEngine
 		public Vector3 position { get => transform.position; set => transform.position = value; }
 		public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 		public Vector3 worldCenterOfMass => transform.position;
-		public Vector3 centerOfMass { get; set; }
-		public void MovePosition(Vector3 p) => transform.position = p;
-		public void MoveRotation(Quaternion r) => transform.rotation = r;
 
 		public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
 		{
@@ -55,8 +48,6 @@ namespace UnityEngine
 			AddTorque(Vector3.Cross(at - transform.position, f), mode);
 		}
 		public Vector3 GetPointVelocity(Vector3 p) => linearVelocity + Vector3.Cross(angularVelocity, p - transform.position);
-		public void Sleep() { linearVelocity = angularVelocity = Vector3.zero; }
-		public void WakeUp() { }
 
 		// One fixed step: forces, gravity and damping, then the move, then the floor.
 		internal void Integrate(float dt)
@@ -95,13 +86,6 @@ namespace UnityEngine
 		public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 		public virtual Bounds bounds => new(transform.position, Vector3.zero);
 		public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
-		public bool Raycast(Ray r, out RaycastHit hit, float max)
-		{
-			hit = default;
-			if (!bounds.IntersectRay(r, out float d) || d > max) return false;
-			hit = new RaycastHit { point = r.GetPoint(d), distance = d, collider = this, normal = -r.direction };
-			return true;
-		}
 
 		// The world bounds of a local box.
 		protected Bounds World(Vector3 center, Vector3 size)
@@ -151,11 +135,7 @@ namespace UnityEngine
 	public class MeshCollider : Collider { public bool convex; }
 	public class PhysicsMaterial : Object { }
 
-	public class Joint : Component
-	{
-		public Rigidbody connectedBody;
-		public float breakForce = float.PositiveInfinity;
-	}
+	public class Joint : Component { }
 
 	public struct RaycastHit
 	{
@@ -244,8 +224,6 @@ namespace UnityEngine
 		}
 		public static bool Raycast(Ray r, out RaycastHit hit, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
 			Raycast(r.origin, r.direction, out hit, max, mask, q);
-		public static RaycastHit[] RaycastAll(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-			Cast(o, d, max, mask, q).ToArray();
 		public static int RaycastNonAlloc(Vector3 o, Vector3 d, RaycastHit[] results, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
 		{
 			List<RaycastHit> h = Cast(o, d, max, mask, q);
@@ -253,8 +231,6 @@ namespace UnityEngine
 			for (int i = 0; i < n; i++) results[i] = h[i];
 			return n;
 		}
-		public static bool Linecast(Vector3 a, Vector3 b, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-			Raycast(a, b - a, (b - a).magnitude, mask, q);
 
 		public static bool SphereCast(Vector3 o, float radius, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
 		{
@@ -277,15 +253,12 @@ namespace UnityEngine
 			All(mask, q).Where(c => c.bounds.Intersects(new Bounds(center, half * 2f))).ToArray();
 		public static bool CheckBox(Vector3 center, Vector3 half, Quaternion rot = default, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
 			Floor(mask) && center.y - half.y < 0f || OverlapBox(center, half, rot, mask, q).Length > 0;
-		public static bool CheckSphere(Vector3 p, float radius, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-			Floor(mask) && p.y - radius < 0f || OverlapSphere(p, radius, mask, q).Length > 0;
 		public static bool CheckCapsule(Vector3 a, Vector3 b, float radius, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
 		{
 			Bounds box = new((a + b) * 0.5f, Vector3.zero);
 			box.Encapsulate(a); box.Encapsulate(b); box.Expand(radius * 2f);
 			return Floor(mask) && box.min.y < 0f || All(mask, q).Any(c => c.bounds.Intersects(box));
 		}
-		public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
 		/// <summary>One fixed step: every body moves, then touching bodies get their collision messages.</summary>
 		internal static void Simulate(float dt)
