@@ -86,4 +86,25 @@ public class SpawnTests
 		Assert.Contains(SemiFunc.LevelPointsGetAll(), p => Vector3.Distance(new Vector3(there.x, 0f, there.z), p.transform.position) < 3.2f);
 		Assert.True(Host.RunUntil(() => Host.Logged("Linger -> Wander"), 30f));
 	}
+
+	// J4: walking, he is lifted up a step just ahead of his feet; not up a wall, nor when he stands.
+	[Theory]
+	[InlineData(0.2f, 2.6f, 0.2f)]
+	[InlineData(0.6f, 2.6f, 0f)]
+	[InlineData(0.2f, 0f, 0f)]
+	public void StairAssistLiftsWalkingBodyUpLowSteps(float stepHeight, float speed, float lifted)
+	{
+		Host.NewLevel(warmup: 300f);
+		LevelContent.AddPlayer("Watcher", new Vector3(-18f, 0f, -18f), local: true);
+		CvAI ai = Host.Spawn(new Vector3(0f, 0f, 0f));
+		Engine.Step();
+		Rigidbody rb = ai.enemy.Rigidbody.rb;
+		rb.position = new Vector3(0f, 0.76f, 0f);
+		GameObject step = new("Step");
+		step.AddComponent<BoxCollider>().size = new Vector3(2f, stepHeight, 1f);
+		step.transform.position = new Vector3(0f, stepHeight / 2f, 0.7f);
+		ai.enemy.NavMeshAgent.Agent.velocity = Vector3.forward * speed;
+		StairAssist.FixedTick(ai.enemy, 0.76f, 0.3f);
+		Assert.Equal(0.76f + lifted, rb.position.y, 2);
+	}
 }
