@@ -66,7 +66,10 @@ namespace Photon.Pun
 	public class PhotonView : MonoBehaviour
 	{
 		static int nextId = 1000;
-		public int ViewID = ++nextId;
+		public int ViewID;
+
+		// Every view in the session gets its own number, a spawned copy too.
+		private void Awake() => ViewID = ++nextId;
 		Player owner;
 		/// <summary>The peer the view belongs to: the master's unless handed to another peer.</summary>
 		public Player Owner => owner ?? PhotonNetwork.MasterClient;
