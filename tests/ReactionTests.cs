@@ -28,14 +28,15 @@ public class ReactionTests
 	}
 
 	// J8: a tumbled player in sight is grabbed and held aloft, kept tumbling, for HoldTime; then
-	// let go stunned for ReleaseStun, and he flees.
+	// let go stunned for ReleaseStun where he held her, and he gets well away from where she lies,
+	// not knocked by the body he let go.
 	[Fact]
 	public void TumbledPlayerIsHeldAloftThenLetGoStunnedAndHeFlees()
 	{
+		CvAI ai = Holding(out PlayerAvatar alice);
 		CvPlugin.HoldTime.Value = 3f;
 		try
 		{
-			CvAI ai = Holding(out PlayerAvatar alice);
 			float from = Time.time;
 			Host.RunUntil(() => false, 2f);
 			Assert.True(alice.isTumbling);
@@ -43,11 +44,16 @@ public class ReactionTests
 			Assert.True(Host.RunUntil(() => ai.currentState == CvAI.State.Flee, 2f));
 			Assert.InRange(Time.time - from, 2.9f, 3.2f);
 			Assert.Null(ai.hands.heldPlayer);
-			// Nothing holds her any more, yet the stun keeps her tumbling past a plain tumble's end.
+			Vector3 held = alice.tumble.transform.position;
+			// Nothing holds her any more, yet the stun keeps her tumbling past a plain tumble's end;
+			// she lies where he let her go, and he runs from there.
 			Host.RunUntil(() => false, 1.5f);
 			Assert.True(alice.isTumbling);
+			Assert.True(Vector3.Distance(alice.transform.position, new Vector3(held.x, 0f, held.z)) < 2.5f);
+			Assert.True(Vector3.Distance(ai.enemy.Rigidbody.transform.position, alice.tumble.transform.position) > 5f);
 			Host.RunUntil(() => false, 1f);
 			Assert.False(alice.isTumbling);
+			Assert.False(Host.Logged("knocked by"));
 		}
 		finally
 		{
@@ -168,16 +174,21 @@ public class ReactionTests
 		Assert.Equal(knocked, roll > 90f);
 	}
 
-	// J13: a tumbling player's hurt collider touching him knocks him down and hurts him as it
-	// would a player, and not also the stock way.
-	[Fact]
-	public void TumblingPlayerKnocksHimDownAndHurtsHim()
+	// J13: a tumbling player thrown into him by another knocks him down and hurts him as it would
+	// a player, and not also the stock way; one only held against him does neither.
+	[Theory]
+	[InlineData(8f, true)]
+	[InlineData(0f, false)]
+	public void TumblingPlayerThrownAtHimKnocksHimDownAndHurtsHim(float speed, bool knocked)
 	{
 		CvAI ai = Wandering(out PlayerAvatar alice);
+		PlayerAvatar carl = LevelContent.AddPlayer("Carl", new Vector3(0f, 0f, -5f));
 		alice.tumble.TumbleRequest(true, false);
 		alice.tumble.transform.position = ai.enemy.Rigidbody.transform.position + Vector3.back * 0.5f;
-		Assert.True(Host.RunUntil(() => Host.Logged("knocked by Alice's tumble"), 0.5f));
-		Assert.Equal(100 - alice.tumble.hurtCollider.playerDamage, ai.enemy.Health.healthCurrent);
-		Assert.True(ai.body.Knocked);
+		carl.physGrabber.StartGrabbingPhysObject(new RaycastHit { collider = alice.tumble.hurtCollider.GetComponent<Collider>(), point = alice.tumble.transform.position });
+		alice.tumble.rb.linearVelocity = Vector3.forward * speed;
+		Assert.Equal(knocked, Host.RunUntil(() => Host.Logged("knocked by Alice's tumble"), 0.5f));
+		Assert.Equal(knocked ? 100 - alice.tumble.hurtCollider.playerDamage : 100, ai.enemy.Health.healthCurrent);
+		Assert.Equal(knocked, ai.body.Knocked);
 	}
 }

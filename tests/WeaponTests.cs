@@ -18,7 +18,7 @@ public class WeaponTests
 	// J7: past the warm-up he notices the one weapon, fetches it and uses it on the one player by
 	// its kind: the gun's shot, the sword's hurt collider, the staff's cast and the lobbed grenade
 	// hurt her (and his own thrown grenade sets off no reaction in him); the whip's cast catches
-	// her and flings the catch.
+	// her and flings her body some metres.
 	[Theory]
 	[InlineData("gun")]
 	[InlineData("melee")]
@@ -35,7 +35,15 @@ public class WeaponTests
 		if (item is ItemMeleeWhip whip)
 		{
 			Assert.True(Host.RunUntil(() => whip.currentState == ItemMeleeWhip.State.Tethered && target.isTumbling, 20f));
-			Assert.True(Host.RunUntil(() => whip.flings > 0, 3f));
+			// Each fling throws her some metres, however long he held the catch first.
+			for (int n = 1; n <= 6; n++)
+			{
+				Assert.True(Host.RunUntil(() => whip.flings >= n, 10f));
+				Vector3 flung = target.tumble.transform.position;
+				float flew = 0f;
+				Host.RunUntil(() => (flew = Mathf.Max(flew, Vector3.Distance(flung, target.tumble.transform.position))) < 0f, 1f);
+				Assert.True(flew > 3f);
+			}
 		}
 		else
 			Assert.True(Host.RunUntil(() => target.playerHealth.health < 100, 20f));

@@ -224,22 +224,31 @@ public class HurtCollider : MonoBehaviour
 		if (!own || !own.enabled) return;
 		Bounds b = own.bounds;
 		PlayerAvatar self = GetComponentInParent<PlayerAvatar>();
+		PlayerTumble tumble = GetComponentInParent<PlayerTumble>();
 		foreach (PlayerAvatar p in SemiFunc.PlayerGetList())
-			if (p && p != self && p.playerHealth && playerDamage > 0 && Touches(b, p.gameObject) && Ready(p))
+			if (p && p != self && p.playerHealth && playerDamage > 0 && Touches(b, p.gameObject) && Strikes(tumble, p.rb) && Ready(p))
 			{
 				p.playerHealth.Hurt(playerDamage, false);
 				hurtPlayers.Add(p);
 			}
 		// A tumble whose enemy hurt is overridden hurts no enemy.
-		PlayerTumble tumble = GetComponentInParent<PlayerTumble>();
 		if (EnemyDirector.instance && (!tumble || Time.time > tumble.enemyHurtUntil))
 			foreach (EnemyParent ep in EnemyDirector.instance.enemiesSpawned)
-				if (ep && ep.Enemy && ep.Enemy != enemyHost && ep.Enemy.Rigidbody && Touches(b, ep.Enemy.Rigidbody.gameObject) && Ready(ep.Enemy))
+				if (ep && ep.Enemy && ep.Enemy != enemyHost && ep.Enemy.Rigidbody && Touches(b, ep.Enemy.Rigidbody.gameObject) && Strikes(tumble, ep.Enemy.Rigidbody.rb) && Ready(ep.Enemy))
 					EnemyHurt(ep.Enemy);
 	}
 
 	private static bool Touches(Bounds b, GameObject g) =>
 		g.GetComponentsInChildren<Collider>().Any(c => c.enabled && c.bounds.Intersects(b));
+
+	// A tumble hurts only what its body strikes: moving into it at 2 m/s or more, not lying or held against it.
+	private static bool Strikes(PlayerTumble tumble, Rigidbody other)
+	{
+		if (!tumble) return true;
+		Vector3 to = other.transform.position - tumble.transform.position, v = tumble.rb.linearVelocity - other.linearVelocity;
+		to.y = v.y = 0f;
+		return Vector3.Dot(v, to.normalized) >= 2f;
+	}
 
 	private bool Ready(Object o)
 	{
@@ -405,6 +414,12 @@ public class ItemMeleeWhip : MonoBehaviour
 				StateSet(State.Tethered, false);
 			}
 			else StateSet(State.Retract, false);
+		}
+		// A caught player stays tumbling while tethered.
+		else if (currentState == State.Tethered && target)
+		{
+			PlayerTumble caught = target.GetComponent<PlayerTumble>();
+			if (caught) caught.OverrideTumbleHold(0.1f);
 		}
 		else if (currentState == State.Retract) StateSet(State.Idle, false);
 	}

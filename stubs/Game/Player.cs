@@ -77,9 +77,14 @@ public class PlayerTumble : MonoBehaviour
 	public Sound impactSound = new(), tumbleLaunchSound = new();
 	internal float stunUntil;
 	internal float tumbleUntil, holdUntil, enemyHurtUntil;
+	private Vector3 rest;
+
+	private void Awake() => rest = transform.localPosition;
 
 	public void TumbleRequest(bool on, bool playerInput)
 	{
+		// She gets up where her body lies, and it is back in its place on her.
+		if (!on && isTumbling) { Follow(); transform.localPosition = rest; transform.localRotation = Quaternion.identity; }
 		isTumbling = on;
 		if (playerAvatar) playerAvatar.isTumbling = on;
 		// A tumbling player is a loose body; standing, it is carried by the player.
@@ -95,8 +100,18 @@ public class PlayerTumble : MonoBehaviour
 
 	private void Update()
 	{
-		// A tumble ends once its time is up and nothing holds it.
-		if (isTumbling && Time.time > tumbleUntil && Time.time > holdUntil) TumbleRequest(false, false);
+		// A tumble ends once its time is up, nothing holds it and the body lies on the floor.
+		if (isTumbling && Time.time > tumbleUntil && Time.time > holdUntil && transform.position.y < 0.05f) TumbleRequest(false, false);
+		if (isTumbling) Follow();
+	}
+
+	/// <summary>While tumbling, the player is where her body is.</summary>
+	private void Follow()
+	{
+		if (!playerAvatar) return;
+		Vector3 at = transform.position;
+		playerAvatar.transform.position = new Vector3(at.x, playerAvatar.transform.position.y, at.z);
+		transform.position = at;
 	}
 }
 
