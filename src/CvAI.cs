@@ -160,6 +160,7 @@ public class CvAI : MonoBehaviour
     private Vector3 lastCarryPoint;
     private Vector3 mineSpot;
     private bool mineSpotSet;
+    private float mineCrouch;
     private float dangerTimer;
     private float obstacleTimer;
     private float detourUntil;
@@ -190,8 +191,8 @@ public class CvAI : MonoBehaviour
     private readonly List<ItemGrenade> grenades = new List<ItemGrenade>();
     private readonly List<ItemMine> mines = new List<ItemMine>();
     private readonly Dictionary<LevelPoint, float> visited = new Dictionary<LevelPoint, float>();
-    private float bumpCooldown = Random.Range(45f, 90f);
-    private float mapNext = Random.Range(20f, 60f);
+    private float bumpCooldown;
+    private float mapNext;
     private float greetCooldown = 15f;
     private int greetKind = -1;
     private float wrongTurnAt = -1f;
@@ -219,6 +220,9 @@ public class CvAI : MonoBehaviour
 
     private void Awake()
     {
+        // Set here, since the engine forbids Random in field initializers.
+        bumpCooldown = Random.Range(45f, 90f);
+        mapNext = Random.Range(20f, 60f);
         enemy = GetComponent<Enemy>();
         photonView = GetComponent<PhotonView>();
         EnemyStateInvestigate investigate = GetComponent<EnemyStateInvestigate>();
@@ -5140,7 +5144,7 @@ public class CvAI : MonoBehaviour
                     walked += segment;
                 }
             }
-            stateTimer = 0f;
+            mineCrouch = 0f;
         }
         // After 25 s in the state he plants it wherever he is.
         if (!Arrived(mineSpot, 1f) && stateClock < 25f)
@@ -5150,8 +5154,8 @@ public class CvAI : MonoBehaviour
         }
         enemy.NavMeshAgent.Stop(0.2f);
         SetCrouch(true);
-        stateTimer += Time.deltaTime;
-        if (stateTimer < 0.9f)
+        mineCrouch += Time.deltaTime;
+        if (mineCrouch < 0.9f)
         {
             return;
         }

@@ -214,13 +214,14 @@ public class CvBody : MonoBehaviour
             fading.SetVisible(!incoming);
         }
 
-        // The switch ends after 0.45 s, leaving only the new rig.
+        // The switch ends after 0.45 s, leaving only the new rig; a look asked for meanwhile
+        // starts the next switch.
         if (switchTimer > BallRadius)
         {
             rig.SetVisible(true);
             fading.Destroy();
             fading = null;
-            switchTimer = -1f;
+            switchTimer = pendingSource ? 0f : -1f;
         }
     }
 

@@ -65,7 +65,7 @@ internal class Rig
 	private Vector3 beamMid;
 
 	internal readonly List<Material> healthMats = new();
-	private readonly List<Material> bodyMats = new(), eyeMats = new(), pupilMats = new();
+	private readonly List<Material> bodyMats = new(), eyeMats = new(), pupilMats = new(), otherMats = new();
 	private readonly List<Renderer> renderers = new();
 	private readonly List<bool> renderersOn = new();
 
@@ -298,6 +298,8 @@ internal class Rig
 							r.pupilMats.Add(m);
 						else if (m.HasProperty("_ColorOverlayAmount"))
 							r.bodyMats.Add(m);
+						else
+							r.otherMats.Add(m);
 					}
 					shared[i] = m;
 				}
@@ -372,7 +374,7 @@ internal class Rig
 		catch (Exception e)
 		{
 			CvPlugin.Log.LogError($"Could not copy {(p ? p.playerName : "?")}: {e}");
-			if (r.root) UnityEngine.Object.Destroy(r.root);
+			r.Destroy();
 			return null;
 		}
 		finally
@@ -562,7 +564,7 @@ internal class Rig
 		else
 		{
 			beam.widthMultiplier = 0.05f;
-			beam.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
+			beam.sharedMaterial = beamMat = new Material(Shader.Find("Sprites/Default"));
 			beam.startColor = beam.endColor = new Color(0.4f, 0.9f, 1f, 0.8f);
 		}
 	}
@@ -576,6 +578,7 @@ internal class Rig
 		foreach (Material m in eyeMats) if (m) UnityEngine.Object.Destroy(m);
 		foreach (Material m in pupilMats) if (m) UnityEngine.Object.Destroy(m);
 		foreach (Material m in healthMats) if (m) UnityEngine.Object.Destroy(m);
+		foreach (Material m in otherMats) if (m) UnityEngine.Object.Destroy(m);
 		if (beamMat) UnityEngine.Object.Destroy(beamMat);
 	}
 
@@ -1254,7 +1257,7 @@ internal class Rig
 		if (!beam) return;
 		bool on = b.beamOn && b.held && grabber;
 		if (beam.enabled != on) beam.enabled = on;
-		if (!on) return;
+		if (!on) { beamMid = Vector3.zero; return; }
 		Vector3 from = orb ? orb.position : grabber.position;
 		Vector3 to = b.held.transform.TransformPoint(b.heldLocalPoint);
 		// The bend: ahead of the body, as far out as the held point is away.

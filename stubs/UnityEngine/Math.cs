@@ -307,10 +307,11 @@ namespace UnityEngine
 	{
 		static System.Random rng = new(1);
 		public static void InitState(int seed) => rng = new System.Random(seed);
-		public static float value => (float)rng.NextDouble();
+		public static float value => (float)Rng.NextDouble();
 		public static float Range(float min, float max) => min + (max - min) * value;
 		// The integer form leaves out its top.
-		public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
+		public static int Range(int min, int max) => max <= min ? min : Rng.Next(min, max);
+		static System.Random Rng => Engine.constructing ? throw new InvalidOperationException("Random is not allowed to be called from a MonoBehaviour constructor (or instance field initializer); call it in Awake or Start instead.") : rng;
 		public static Vector3 onUnitSphere
 		{
 			get
