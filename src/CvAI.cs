@@ -109,7 +109,7 @@ public class CvAI : MonoBehaviour
     private Vector3 strafeDir;
     private Vector3 swingAim;
     private bool swingOverhead;
-    private float whipHoldStart;
+    private float whipFlingAt;
     private Vector3 whipAim;
     private float preyBlockedFor;
     private bool smashingOrb;
@@ -118,7 +118,7 @@ public class CvAI : MonoBehaviour
     private State beforeHide;
     private Vector3 knockPush;
     private float knockPushAt;
-    private bool cartKnocked;
+    private bool knockedDown;
     private bool switchPending;
     private float unseenFor;
     private float pendingFor;
@@ -140,7 +140,7 @@ public class CvAI : MonoBehaviour
     private float bumpUntil;
     private bool mapOpen;
     private float mapUntil;
-    private float staredAt;
+    private float staredFor;
     private int greetStep;
     private float greetTimer;
     private PlayerAvatar greeted;
@@ -178,11 +178,11 @@ public class CvAI : MonoBehaviour
     private readonly HashSet<PhysGrabObject> reportedHeavy = new HashSet<PhysGrabObject>();
     private float threatSeenAt = -99f;
     private float tumbleCooldown = 15f;
-    private float cartHitAt = -9f;
+    private float knockHitAt = -9f;
     private int walkFrame = -1;
     private readonly Dictionary<PlayerAvatar, float> noticers = new Dictionary<PlayerAvatar, float>();
     private float swingStart = -1f;
-    private float whipStep = -1f;
+    private float whipCastAt = -1f;
     private readonly Dictionary<PlayerAvatar, float> blockedPrey = new Dictionary<PlayerAvatar, float>();
     private float energy = -1f;
     private float energyMax = 40f;
@@ -244,7 +244,7 @@ public class CvAI : MonoBehaviour
     /// <summary>
     /// The feet sit 0.76 m below the rigidbody centre.
     /// </summary>
-    private Vector3 Feet => Pos + Vector3.down * 0.76f;
+    private Vector3 Feet => Pos + Vector3.down * CvFactory.PivotHeight;
 
     private Vector3 Fwd
     {
@@ -316,9 +316,9 @@ public class CvAI : MonoBehaviour
         {
             FormTick(dt);
         }
-        if (cartKnocked && Time.time >= tumbleUntil)
+        if (knockedDown && Time.time >= tumbleUntil)
         {
-            EndCartKnock();
+            EndKnockDown();
         }
         // While tumbling, only the tumble and the gaze run; the state machine pauses.
         if (Time.time < tumbleUntil)
@@ -575,7 +575,7 @@ public class CvAI : MonoBehaviour
         }
         if (Moving)
         {
-            StairAssist.FixedTick(enemy, 0.76f, 0.3f);
+            StairAssist.FixedTick(enemy, CvFactory.PivotHeight, 0.3f);
         }
         if (hands.heldPlayer != null)
         {
@@ -609,7 +609,7 @@ public class CvAI : MonoBehaviour
         }
         // A client reports when its value changes, and repeats every 0.5 s while watching so the
         // host entry, which lasts WatchTimeout (1.2 s), doesn't lapse.
-        if (watching != sentWatching || watching > 0 && Time.time - sentTime > 0.5f)
+        if (watching != sentWatching || watching > 0 && Time.time - sentTime > HeartbeatInterval)
         {
             sentWatching = watching;
             sentTime = Time.time;
@@ -667,7 +667,7 @@ public class CvAI : MonoBehaviour
         return result;
     }
 
-    private void ReportWatch(PlayerAvatar p, int w)
+    private void ReportWatch(PlayerAvatar p, int watching)
     {
         if (p == null)
         {
@@ -675,7 +675,7 @@ public class CvAI : MonoBehaviour
         }
         // Level 2 makes a watcher and a noticer; level 1 only a noticer; 0 removes the player from
         // both. Each entry expires WatchTimeout seconds after the last report.
-        if (w >= 2)
+        if (watching >= 2)
         {
             watchers[p] = Time.time + WatchTimeout;
         }
@@ -683,7 +683,7 @@ public class CvAI : MonoBehaviour
         {
             watchers.Remove(p);
         }
-        if (w >= 1)
+        if (watching >= 1)
         {
             noticers[p] = Time.time + WatchTimeout;
             return;
@@ -892,11 +892,11 @@ public class CvAI : MonoBehaviour
     {
         Vector3 point = o.centerPoint;
         Vector3 eye = body != null && body.visionPoint != null ? body.visionPoint.position : Pos + Vector3.up;
-        if (!Solid(eye, point, o.transform))
+        if (!ClearTo(eye, point, o.transform))
         {
             return false;
         }
-        if (body != null && !Solid(body.GrabOrigin, point, o.transform))
+        if (body != null && !ClearTo(body.GrabOrigin, point, o.transform))
         {
             return false;
         }
@@ -924,7 +924,7 @@ public class CvAI : MonoBehaviour
         return true;
     }
 
-    private bool Solid(Vector3 from, Vector3 to, Transform item)
+    private bool ClearTo(Vector3 from, Vector3 to, Transform item)
     {
         Vector3 delta = to - from;
         float length = delta.magnitude;
@@ -1137,7 +1137,7 @@ public class CvAI : MonoBehaviour
             // A tumbled player qualifies when no player is holding them, they are within 16 m and
             // in sight, no other instance carries them, and they can be reached.
             if (Valid(p) && p.isTumbling && p.tumble != null && p.tumble.physGrabObject.playerGrabbing.Count <= 0
-                && !(Vector3.Distance(p.tumble.transform.position, Pos) > 16f) && Sees(p)
+                && Vector3.Distance(p.tumble.transform.position, Pos) <= 16f && Sees(p)
                 && !All.Any(other => other != this && other.hands != null && other.hands.heldPlayer == p)
                 && Reachable(p.tumble.transform.position, out _))
             {
@@ -1412,7 +1412,7 @@ public class CvAI : MonoBehaviour
         }
         if (bumpTarget != null)
         {
-            Walk(bumpTarget.transform.position + Right * 0.6f, 2.9899998f, 25f);
+            Walk(bumpTarget.transform.position + Right * 0.6f, WalkSpeed * 1.15f, 25f);
             return;
         }
         if (FollowBuddy())
@@ -1556,7 +1556,7 @@ public class CvAI : MonoBehaviour
         }
         // Walks to the side CvLift picked for the grab, until within 1.92 m of the item or at that
         // spot.
-        if (standAt.HasValue && distance > 1.9200001f && Reachable(standAt.Value, out Vector3 standNav) && !Arrived(standNav, 0.35f))
+        if (standAt.HasValue && distance > Reach * 0.8f && Reachable(standAt.Value, out Vector3 standNav) && !Arrived(standNav, 0.35f))
         {
             Walk(standNav, speed, 25f);
             return false;
@@ -1757,7 +1757,7 @@ public class CvAI : MonoBehaviour
         // Melee closes in until within 1.7 m with a clear line of hit.
         if (dist > 1.7f || !sees || !ClearHit(prey, aim))
         {
-            Chase(prey, dist, dist > 8f ? SprintSpeed : 3.1200001f);
+            Chase(prey, dist, dist > 8f ? SprintSpeed : WalkSpeed * 1.2f);
         }
         else
         {
@@ -1824,13 +1824,13 @@ public class CvAI : MonoBehaviour
         {
             enemy.NavMeshAgent.Stop(0.2f);
             FaceTo(whip.target.centerPoint, 8f);
-            if (whipHoldStart <= 0f)
+            if (whipFlingAt <= 0f)
             {
-                whipHoldStart = Time.time + Random.Range(0.5f, 1.2f);
+                whipFlingAt = Time.time + Random.Range(0.5f, 1.2f);
             }
-            if (Time.time >= whipHoldStart)
+            if (Time.time >= whipFlingAt)
             {
-                whipHoldStart = 0f;
+                whipFlingAt = 0f;
                 Vector3 caught = whip.target.centerPoint;
                 Vector3 fling;
                 // A caught target is flung toward a pit within 10 m, else toward a wall, else
@@ -1861,7 +1861,7 @@ public class CvAI : MonoBehaviour
             }
             return;
         }
-        whipHoldStart = 0f;
+        whipFlingAt = 0f;
         if (state != ItemMeleeWhip.State.Idle && state != ItemMeleeWhip.State.Backswing)
         {
             enemy.NavMeshAgent.Stop(0.2f);
@@ -1872,7 +1872,7 @@ public class CvAI : MonoBehaviour
         float range = Mathf.Min(whip.reach - 1.5f, 4.5f);
         if (!sees || dist > range + 1f)
         {
-            whipStep = -1f;
+            whipCastAt = -1f;
             Walk(prey.transform.position, dist > 9f ? SprintSpeed : 2.86f, 25f);
             return;
         }
@@ -1894,7 +1894,7 @@ public class CvAI : MonoBehaviour
             return;
         }
         // Backswing first, then the cast 0.2–0.35 s later.
-        if (whipStep < 0f)
+        if (whipCastAt < 0f)
         {
             whipAim = (target - whip.origin.position).normalized;
             whip.flingDirection = whipAim;
@@ -1902,17 +1902,17 @@ public class CvAI : MonoBehaviour
             whip.holder = null;
             whip.holderViewID = 0;
             whip.StateSet(ItemMeleeWhip.State.Backswing, false);
-            whipStep = Time.time + Random.Range(0.2f, 0.35f);
+            whipCastAt = Time.time + Random.Range(0.2f, 0.35f);
             return;
         }
-        if (Time.time < whipStep)
+        if (Time.time < whipCastAt)
         {
             return;
         }
-        whipStep = -1f;
+        whipCastAt = -1f;
         Vector3 direction = (target - whip.origin.position).normalized;
         Vector3 cast = whip.origin.position + direction * Mathf.Min(whip.reach, Vector3.Distance(whip.origin.position, target) + 0.3f);
-        // If the cast path can't be clipped, nothing is cast and no cooldown starts. whipStep is
+        // If the cast path can't be clipped, nothing is cast and no cooldown starts. whipCastAt is
         // already −1, so the next try opens with a new backswing.
         if (!whip.CrackPathTryClip(ref cast))
         {
@@ -1977,7 +1977,7 @@ public class CvAI : MonoBehaviour
             return false;
         }
         // Refuses a NavMesh point that a wall separates from the player.
-        if (!Solid(p.transform.position + Vector3.up * 0.5f, hit.position + Vector3.up * 0.5f, p.transform))
+        if (!ClearTo(p.transform.position + Vector3.up * 0.5f, hit.position + Vector3.up * 0.5f, p.transform))
         {
             return false;
         }
@@ -1989,11 +1989,11 @@ public class CvAI : MonoBehaviour
     private bool ClearHit(PlayerAvatar p, Vector3 aim)
     {
         Vector3 eye = body != null && body.visionPoint != null ? body.visionPoint.position : Pos + Vector3.up;
-        if (!Solid(eye, aim, p.transform))
+        if (!ClearTo(eye, aim, p.transform))
         {
             return false;
         }
-        return body == null || Solid(body.GrabOrigin, aim, p.transform);
+        return body == null || ClearTo(body.GrabOrigin, aim, p.transform);
     }
 
     private void Chase(PlayerAvatar p, float dist, float speed)
@@ -2180,7 +2180,7 @@ public class CvAI : MonoBehaviour
         }
         // If the load trails by more than 1.2 with no clear line from the grab origin for 0.8 s,
         // he drops it and walks round to pick it up again.
-        if (!hands.Lifting && hands.Lag > 1.2f && body != null && !Solid(body.GrabOrigin, held.centerPoint, held.transform))
+        if (!hands.Lifting && hands.Lag > 1.2f && body != null && !ClearTo(body.GrabOrigin, held.centerPoint, held.transform))
         {
             blockedHold += Time.deltaTime;
             if (blockedHold > 0.8f)
@@ -2329,11 +2329,11 @@ public class CvAI : MonoBehaviour
 
     private Vector3 FloorAhead()
     {
-        if (Physics.Raycast(Pos + Fwd * 1f + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 3f, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(Pos + Fwd + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 3f, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
         {
             return hit.point;
         }
-        return Feet + Fwd * 1f;
+        return Feet + Fwd;
     }
 
     private void StateSmash()
@@ -2411,7 +2411,7 @@ public class CvAI : MonoBehaviour
         switch (smashStep)
         {
             case 0:
-                Walk(CarryTarget, 1.5600001f, 6f);
+                Walk(CarryTarget, WalkSpeed * 0.6f, 6f);
                 if (stateTimer > 0.45f)
                 {
                     hands.Throw(Fwd * 1.2f + Vector3.down * smashSpeed + Right * Random.Range(-0.8f, 0.8f), true);
@@ -2422,7 +2422,7 @@ public class CvAI : MonoBehaviour
                 enemy.NavMeshAgent.Stop(0.2f);
                 if (stateTimer > 0.5f)
                 {
-                    Checked(o);
+                    AfterKnock(o);
                 }
                 break;
             default:
@@ -2471,7 +2471,7 @@ public class CvAI : MonoBehaviour
             case 3:
                 if (stateTimer > 0.6f * Pace)
                 {
-                    Checked(o);
+                    AfterKnock(o);
                 }
                 break;
         }
@@ -2489,7 +2489,7 @@ public class CvAI : MonoBehaviour
                 {
                     if (Reachable(stand, out Vector3 nav))
                     {
-                        Walk(nav, smashingOrb ? WalkSpeed : 1.8199999f, 6f);
+                        Walk(nav, smashingOrb ? WalkSpeed : WalkSpeed * 0.7f, 6f);
                         return;
                     }
                     // If the wall spot can't be reached, orbs fall back to floor smashing and
@@ -2529,7 +2529,7 @@ public class CvAI : MonoBehaviour
                 enemy.NavMeshAgent.Stop(0.2f);
                 if (stateTimer > 0.6f * Pace)
                 {
-                    Checked(o);
+                    AfterKnock(o);
                 }
                 break;
         }
@@ -2577,7 +2577,7 @@ public class CvAI : MonoBehaviour
         stateTimer = 0f;
     }
 
-    private void Checked(PhysGrabObject o)
+    private void AfterKnock(PhysGrabObject o)
     {
         smashCount++;
         float value = Value(o);
@@ -2672,7 +2672,7 @@ public class CvAI : MonoBehaviour
             float distance = Vector3.Distance(closest, Pos);
             // A pit counts if its nearest point is within 28 m and has reachable NavMesh within 3
             // m; the closest one wins.
-            if (!(distance > 28f) && NavMesh.SamplePosition(closest, out NavMeshHit hit, 3f, -1) && Reachable(hit.position, out Vector3 nav) && distance < best)
+            if (distance <= 28f && NavMesh.SamplePosition(closest, out NavMeshHit hit, 3f, -1) && Reachable(hit.position, out Vector3 nav) && distance < best)
             {
                 best = distance;
                 stand = nav;
@@ -2709,7 +2709,7 @@ public class CvAI : MonoBehaviour
         }
         if (Reachable(tumblePos, out Vector3 nav))
         {
-            Walk(nav, 3.3799996f, 25f);
+            Walk(nav, WalkSpeed * 1.3f, 25f);
             return;
         }
         UpdateState(State.Wander);
@@ -3050,7 +3050,7 @@ public class CvAI : MonoBehaviour
             stateImpulse = false;
             dest = PickAwayFrom(tp, 10f, 18f);
         }
-        Walk(dest, d < 5f ? SprintSpeed : 3.1200001f, 25f);
+        Walk(dest, d < 5f ? SprintSpeed : WalkSpeed * 1.2f, 25f);
         if (d < 5f)
         {
             MaybeTumble(0.3f);
@@ -3259,7 +3259,7 @@ public class CvAI : MonoBehaviour
         tumbleFrom = Feet;
         tumbleDir = Fwd;
         knocked = false;
-        tumbleUntil = Time.time + 1.7f;
+        tumbleUntil = Time.time + CvBody.TumbleTime;
         tumbleCooldown = Random.Range(18f, 45f);
         CvPlugin.Debug("[Ctrl+V] tumble jump");
         Rpc("TumbleRPC", RpcTarget.All);
@@ -3267,22 +3267,22 @@ public class CvAI : MonoBehaviour
 
     private void TumbleTick()
     {
-        if (cartKnocked)
+        if (knockedDown)
         {
-            CartKnockTick();
+            KnockDownTick();
             return;
         }
         BumpContact();
         // Time since the tumble began. Only valid for the fixed 1.7 s tumbles set by MaybeTumble,
-        // Lunge and LeapOver; knockdowns with other lengths return through CartKnockTick above
+        // Lunge and LeapOver; knockdowns with other lengths return through KnockDownTick above
         // before this point.
-        float elapsed = 1.7f - (tumbleUntil - Time.time);
-        if (elapsed < 1.15f)
+        float elapsed = CvBody.TumbleTime - (tumbleUntil - Time.time);
+        if (elapsed < CvBody.TumbleRoll)
         {
             // During the first 1.15 s the speed ramps down: from knockSpeed to 0.5 for a launched
             // tumble, or from 7.5 to 2 for a plain one. After that the agent just stops until
             // tumbleUntil.
-            float speed = knocked ? Mathf.Lerp(knockSpeed, 0.5f, elapsed / 1.15f) : Mathf.Lerp(7.5f, 2f, elapsed / 1.15f);
+            float speed = knocked ? Mathf.Lerp(knockSpeed, 0.5f, elapsed / CvBody.TumbleRoll) : Mathf.Lerp(7.5f, 2f, elapsed / CvBody.TumbleRoll);
             Walk(tumbleFrom + tumbleDir * 7f, speed, knocked ? 80f : 40f);
             if (!knocked)
             {
@@ -3302,9 +3302,9 @@ public class CvAI : MonoBehaviour
         {
             return;
         }
-        // The 0.5 s debounce is shared with OnTumbleHit through cartHitAt, so one impact reported
+        // The 0.5 s debounce is shared with OnTumbleHit through knockHitAt, so one impact reported
         // by several colliders knocks him down only once.
-        if (Time.time - cartHitAt < 0.5f)
+        if (Time.time - knockHitAt < 0.5f)
         {
             return;
         }
@@ -3328,7 +3328,7 @@ public class CvAI : MonoBehaviour
         {
             return;
         }
-        cartHitAt = Time.time;
+        knockHitAt = Time.time;
         Vector3 dir = Flat((body != null && body.visionPoint != null ? body.visionPoint.position : Pos + Vector3.up) - contact);
         if (dir.sqrMagnitude < 0.0001f)
         {
@@ -3345,11 +3345,11 @@ public class CvAI : MonoBehaviour
         {
             return;
         }
-        if (Time.time - cartHitAt < 0.5f)
+        if (Time.time - knockHitAt < 0.5f)
         {
             return;
         }
-        cartHitAt = Time.time;
+        knockHitAt = Time.time;
         Vector3 dir = ((body != null && body.visionPoint != null ? body.visionPoint.position : Pos + Vector3.up) - from).normalized;
         if (hc.hitSpread < 180f)
         {
@@ -3378,7 +3378,7 @@ public class CvAI : MonoBehaviour
         enemy.Freeze(0.1f);
         // True when a knockdown is still running; this extends it instead of starting a fresh
         // fall, and that is sent to clients as !again.
-        bool again = cartKnocked && Time.time < tumbleUntil;
+        bool again = knockedDown && Time.time < tumbleUntil;
         if (hands.heldPlayer != null)
         {
             hands.ReleasePlayer(CvPlugin.ReleaseStun.Value);
@@ -3392,11 +3392,11 @@ public class CvAI : MonoBehaviour
         {
             SetMap(false);
         }
-        cartKnocked = true;
+        knockedDown = true;
         knocked = false;
         knockPush = push;
         // The push waits 0.12 s, just past the 0.1 s enemy.Freeze above, and is applied once in
-        // CartKnockTick.
+        // KnockDownTick.
         knockPushAt = Time.time + 0.12f;
         float down = minDown + Random.Range(0.15f, 0.6f);
         // A repeat hit while already knocked down can extend the down time but never shorten it.
@@ -3408,7 +3408,7 @@ public class CvAI : MonoBehaviour
         Rpc("KnockRPC", RpcTarget.All, dir, tumbleUntil - Time.time, !again);
     }
 
-    private void CartKnockTick()
+    private void KnockDownTick()
     {
         enemy.NavMeshAgent.Stop(0.2f);
         enemy.Rigidbody.DisableFollowPosition(0.2f, 2f);
@@ -3428,9 +3428,9 @@ public class CvAI : MonoBehaviour
         }
     }
 
-    private void EndCartKnock()
+    private void EndKnockDown()
     {
-        cartKnocked = false;
+        knockedDown = false;
         // Warps back onto the NavMesh within 2 m after a knockdown, and the stuck timer restarts
         // there.
         if (enemy.NavMeshAgent != null && NavMesh.SamplePosition(Feet, out NavMeshHit hit, 2f, -1))
@@ -3487,7 +3487,7 @@ public class CvAI : MonoBehaviour
             }
         }
         // If the worn player is gone but anyone valid remains, switch at once.
-        if (!Valid(copied) && OthersOrSelf())
+        if (!Valid(copied) && AnyoneValid())
         {
             switchTimer = 0f;
         }
@@ -3521,7 +3521,7 @@ public class CvAI : MonoBehaviour
         return SemiFunc.PlayerGetList().Count(Valid) > 1;
     }
 
-    private static bool OthersOrSelf()
+    private static bool AnyoneValid()
     {
         return SemiFunc.PlayerGetList().Any(Valid);
     }
@@ -3580,7 +3580,7 @@ public class CvAI : MonoBehaviour
             energy = energyMax;
         }
         // Moving over 3.2 m/s counts as sprinting; the motion of a tumble doesn't.
-        bool sprinting = enemy.NavMeshAgent != null && enemy.NavMeshAgent.AgentVelocity.magnitude > 3.1999998f && Time.time >= tumbleUntil;
+        bool sprinting = enemy.NavMeshAgent != null && enemy.NavMeshAgent.AgentVelocity.magnitude >= 3.2f && Time.time >= tumbleUntil;
         if (sprinting)
         {
             energy = Mathf.Max(0f, energy - drain * dt);
@@ -3741,7 +3741,7 @@ public class CvAI : MonoBehaviour
             {
                 if (!swingOverhead)
                 {
-                    return Pos + Vector3.up * 1f + Fwd * 0.1f + Right * 0.85f;
+                    return Pos + Vector3.up + Fwd * 0.1f + Right * 0.85f;
                 }
                 return Pos + Vector3.up * 1.65f - Fwd * 0.15f + Right * 0.25f;
             }
@@ -4639,7 +4639,7 @@ public class CvAI : MonoBehaviour
             float distance = Vector3.Distance(player.transform.position, Pos);
             // Targets a player 4–14 m away, in sight and holding a valuable or weapon, never the
             // one he is copying.
-            if (!(distance < 4f) && !(distance > 14f) && Sees(player) && HeldBy(player) != null)
+            if (distance >= 4f && distance <= 14f && Sees(player) && HeldBy(player) != null)
             {
                 target = player;
                 break;
@@ -4699,9 +4699,9 @@ public class CvAI : MonoBehaviour
         tumbleFrom = Feet;
         tumbleDir = dir;
         knocked = true;
-        cartKnocked = false;
+        knockedDown = false;
         knockSpeed = 8f;
-        tumbleUntil = Time.time + 1.7f;
+        tumbleUntil = Time.time + CvBody.TumbleTime;
         tumbleCooldown = Random.Range(18f, 45f);
         transform.rotation = Quaternion.LookRotation(dir);
         CvPlugin.Debug("[Ctrl+V] tumble jump at " + victim.playerName);
@@ -4802,7 +4802,7 @@ public class CvAI : MonoBehaviour
         greetCooldown -= dt;
         if (currentState != State.Wander && currentState != State.Linger)
         {
-            staredAt = 0f;
+            staredFor = 0f;
             return;
         }
         PlayerAvatar starer = null;
@@ -4815,11 +4815,11 @@ public class CvAI : MonoBehaviour
                 starer = entry.Key;
             }
         }
-        staredAt = starer != null ? staredAt + dt : 0f;
-        if (starer != null && staredAt > 1.6f && greetCooldown <= 0f && greetKind < 0)
+        staredFor = starer != null ? staredFor + dt : 0f;
+        if (starer != null && staredFor > 1.6f && greetCooldown <= 0f && greetKind < 0)
         {
             greetCooldown = Random.Range(25f, 50f);
-            staredAt = 0f;
+            staredFor = 0f;
             if (Random.value > 0.7f)
             {
                 return;
@@ -5221,7 +5221,7 @@ public class CvAI : MonoBehaviour
             float left = grenade.tickTime - grenade.grenadeTimer;
             // Throws it back only if it is within 2.8 m, has over a second left, isn't held by a
             // player, and he isn't holding a player; even then 75% of the time.
-            if (distance <= 2.8000002f && left > 1f && grab.playerGrabbing.Count == 0 && hands.heldPlayer == null && Random.value < 0.75f)
+            if (distance <= Reach + 0.4f && left > 1f && grab.playerGrabbing.Count == 0 && hands.heldPlayer == null && Random.value < 0.75f)
             {
                 hands.Drop(Vector3.zero);
                 hands.Grab(grab);
@@ -5265,7 +5265,7 @@ public class CvAI : MonoBehaviour
     /// m/s.
     /// </summary>
     private bool Urgent => currentState == State.Flee || currentState == State.Attack || currentState == State.GetWeapon || currentState == State.GrabPlayer
-        || enemy.NavMeshAgent != null && enemy.NavMeshAgent.AgentVelocity.magnitude > 3.1999998f;
+        || enemy.NavMeshAgent != null && enemy.NavMeshAgent.AgentVelocity.magnitude >= 3.2f;
 
     private void ObstacleTick(float dt)
     {
@@ -5367,9 +5367,9 @@ public class CvAI : MonoBehaviour
         tumbleFrom = Feet;
         tumbleDir = dir;
         knocked = true;
-        cartKnocked = false;
+        knockedDown = false;
         knockSpeed = speed;
-        tumbleUntil = Time.time + 1.7f;
+        tumbleUntil = Time.time + CvBody.TumbleTime;
         tumbleCooldown = Random.Range(10f, 20f);
         transform.rotation = Quaternion.LookRotation(dir);
         Rpc("TumbleRPC", RpcTarget.All);
