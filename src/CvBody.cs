@@ -86,11 +86,11 @@ public class CvBody : MonoBehaviour
         // Update does nothing until hitStopUntil, which freezes the body for 0.1 s on every knock.
         hitStopUntil = Time.time + 0.1f;
 
-        var f = Quaternion.Inverse(transform.rotation) * dir;
-        f.y = 0f;
+        var localPush = Quaternion.Inverse(transform.rotation) * dir;
+        localPush.y = 0f;
         // A roll axis lying on the ground, square to the local push, so the ball rolls away from
         // the hit. A vertical or zero push falls back to the right axis.
-        var axis = f.sqrMagnitude > 1e-4f ? Vector3.Cross(Vector3.up, f.normalized) : Vector3.right;
+        var axis = localPush.sqrMagnitude > 1e-4f ? Vector3.Cross(Vector3.up, localPush.normalized) : Vector3.right;
         if (fresh || !Knocked)
         {
             tumbleStart = -1f;
@@ -216,7 +216,7 @@ public class CvBody : MonoBehaviour
 
         // The switch ends after 0.45 s, leaving only the new rig; a look asked for meanwhile
         // starts the next switch.
-        if (switchTimer > BallRadius)
+        if (switchTimer > 0.45f)
         {
             rig.SetVisible(true);
             fading.Destroy();
@@ -365,7 +365,7 @@ public class CvBody : MonoBehaviour
         }
         else
         {
-            pos.y -= 0.76f;
+            pos.y -= CvFactory.PivotHeight;
             Airborne = true;
         }
 
@@ -418,7 +418,7 @@ public class CvBody : MonoBehaviour
             transform.rotation = yaw;
 
         if (visionPoint)
-            visionPoint.localPosition = new Vector3(0f, crouching ? 0.9425f : 1.45f, 0.15f);
+            visionPoint.localPosition = new Vector3(0f, crouching ? 0.9425f : CvFactory.EyeHeight, 0.15f);
         if (killLook && rig != null && rig.headLookAt)
             killLook.position = rig.headLookAt.position;
 

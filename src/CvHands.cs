@@ -427,20 +427,20 @@ namespace CtrlV
             }
             ItemGun gun = aiming ? Gun : null;
             Transform tip = gun ? gun.gunMuzzle : aiming ? staffTip : null;
-            bool two = gun || Melee;
+            bool gunOrMelee = gun || Melee;
             // Target acceleration is 55 per metre of offset, damped by 12 per m/s; gravity is
             // cancelled only when the body uses it. A 2 kg body 0.1 m below the target and at rest
             // gives 2 × (5.5 + 9.81) ≈ 30.6 N, under the 32 N cap.
             Vector3 want = (smoothHold - point) * 55f - swing * 12f;
             Vector3 force = rb.mass * (want - (rb.useGravity ? Physics.gravity : Vector3.zero));
-            float cap = MaxForce * (two ? 1.6f : 1f);
+            float cap = MaxForce * (gunOrMelee ? 1.6f : 1f);
             if (force.magnitude > cap)
             {
                 force = force.normalized * cap;
             }
             // Guns and melee items get 1.6 times the cap and are pushed at the centre of mass, so
             // the grab offset adds no torque; other objects are pulled at the grab spot.
-            if (two)
+            if (gunOrMelee)
             {
                 rb.AddForce(force);
             }
@@ -484,7 +484,7 @@ namespace CtrlV
             t.rb.AddForce(force * (10f * Time.fixedDeltaTime * weaken), ForceMode.VelocityChange);
             Quaternion target = Quaternion.LookRotation(-Vector3.ProjectOnPlane(body.transform.forward, Vector3.up), Vector3.up);
             Vector3 torque = SemiFunc.PhysFollowRotation(t.transform, target, t.rb, 0.2f * weaken);
-            t.rb.AddTorque(torque * (1f * Time.fixedDeltaTime * weaken), ForceMode.VelocityChange);
+            t.rb.AddTorque(torque * (Time.fixedDeltaTime * weaken), ForceMode.VelocityChange);
             Lag = Vector3.Distance(t.transform.position, smoothHold);
             // Drops after more than 1.5 s beyond 4 m from the hold point.
             lostTimer = Lag > 4f ? lostTimer + Time.fixedDeltaTime : 0f;
