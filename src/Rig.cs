@@ -400,7 +400,7 @@ internal class Rig
 		Transform src = srcF.transform;
 		Transform mesh = Map(src, copy.transform, srcF.mesh ? srcF.mesh.transform : null);
 		Transform meshShadows = Map(src, copy.transform, srcF.meshShadows ? srcF.meshShadows.transform : null);
-		Transform spotR = Map(src, copy.transform, srcF.spotlight ? srcF.spotlight.transform : null);
+		Transform spotT = Map(src, copy.transform, srcF.spotlight ? srcF.spotlight.transform : null);
 		Transform hide = Map(src, copy.transform, srcF.hideTransform);
 		Transform haloT = Map(src, copy.transform, srcF.halo ? srcF.halo.transform : null);
 		// Whatever the player's torch levels itself with, whether that is the one mesh or several.
@@ -433,7 +433,7 @@ internal class Rig
 		// The mesh is shown.
 		if (mesh) mesh.gameObject.SetActive(true);
 
-		spot = spotR ? spotR.GetComponent<Light>() : null;
+		spot = spotT ? spotT.GetComponent<Light>() : null;
 		// The halo, found by the type of the player's own halo.
 		if (srcF.halo && haloT)
 			foreach (Behaviour b in haloT.GetComponents<Behaviour>())
@@ -765,11 +765,11 @@ internal class Rig
 		// The single | is meant: UpdateCustoms must run every tick to refresh the condition set,
 		// even on the first tick when instant already decides the result. It binds tighter than
 		// ||, so this reads (UpdateCustoms() | instant) || pose != cosPose.
-		bool poseChanged = UpdateCustoms() | instant || pose != cosPose;
+		bool recheck = UpdateCustoms() | instant || pose != cosPose;
 		cosPose = pose;
 		AssetManager am = AssetManager.instance;
 		// Switches go by the parts' active state.
-		if (poseChanged)
+		if (recheck)
 			foreach (CosSwitch w in cosSwitches)
 			{
 				bool on = Holds(w.rule.worn, w.rule.customs, w.rule.poses, pose);
@@ -781,7 +781,7 @@ internal class Rig
 		foreach (CosHide h in cosHides)
 		{
 			if (!h.t) continue;
-			if (poseChanged) h.hidden = Holds(h.worn, h.customs, h.poses, pose);
+			if (recheck) h.hidden = Holds(h.worn, h.customs, h.poses, pose);
 			if (instant)
 			{
 				h.lerp = h.hidden ? 0f : 1f;
@@ -804,7 +804,7 @@ internal class Rig
 		{
 			if (!o.t) continue;
 			CosmeticOffsetCondition.Offset cur = o.cur;
-			if (poseChanged)
+			if (recheck)
 			{
 				cur = null;
 				foreach (CosRule ru in o.rules)
@@ -858,22 +858,22 @@ internal class Rig
 
 	// The overlay on the avatar: body, eyes and pupils painted their own colours at the same
 	// strength.
-	internal void Flash(float a, Color color)
+	internal void Flash(float amount, Color color)
 	{
 		foreach (Material m in bodyMats)
 		{
 			m.SetColor("_ColorOverlay", color);
-			m.SetFloat("_ColorOverlayAmount", a);
+			m.SetFloat("_ColorOverlayAmount", amount);
 		}
 		foreach (Material m in eyeMats)
 		{
 			m.SetColor("_ColorOverlay", Color.white);
-			m.SetFloat("_ColorOverlayAmount", a);
+			m.SetFloat("_ColorOverlayAmount", amount);
 		}
 		foreach (Material m in pupilMats)
 		{
 			m.SetColor("_ColorOverlay", Color.black);
-			m.SetFloat("_ColorOverlayAmount", a);
+			m.SetFloat("_ColorOverlayAmount", amount);
 		}
 	}
 
@@ -894,10 +894,10 @@ internal class Rig
 		// Moving starts above 0.35 m/s. Sprinting starts above 3.4 m/s, and never while crouched.
 		bool sprint = speed > 3.4f && !b.crouching;
 		Transform orient = root.transform;
-		Transform up = orient.parent ? orient.parent : orient;
+		Transform yawSource = orient.parent ? orient.parent : orient;
 
 		// How far the body has turned, held for a moment once it stops.
-		float y = up.eulerAngles.y, change = Quaternion.Angle(Quaternion.Euler(0, turnPrev, 0), Quaternion.Euler(0, y, 0));
+		float y = yawSource.eulerAngles.y, change = Quaternion.Angle(Quaternion.Euler(0, turnPrev, 0), Quaternion.Euler(0, y, 0));
 		// turnDiff is the angle turned since the last frame. It is held for 0.2 s after the
 		// turning stops, so the Turning flag and the side lean do not flicker.
 		if (change != 0) { turnResetTimer = 0.2f; turnDiff = change; }
@@ -1159,17 +1159,17 @@ internal class Rig
 		// The claw cycle wraps to 0 every second, which drives the claw angle between 60 and 80
 		// degrees and the orb size between 1 and 1.2.
 		if (clawChildLerp >= 1f) clawChildLerp = 0f;
-		float fwa = clawChildCurve != null ? clawChildCurve.Evaluate(clawChildLerp) : clawChildLerp;
+		float clawCycle = clawChildCurve != null ? clawChildCurve.Evaluate(clawChildLerp) : clawChildLerp;
 		float hideCurve = clawHideCurve != null ? clawHideCurve.Evaluate(clawLerp) : clawLerp;
-		Quaternion clawLocal = Quaternion.Euler(Vector3.LerpUnclamped(new Vector3(60f, 0f, 0f), new Vector3(80f, 0f, 0f), fwa));
+		Quaternion clawLocal = Quaternion.Euler(Vector3.LerpUnclamped(new Vector3(60f, 0f, 0f), new Vector3(80f, 0f, 0f), clawCycle));
 		if (claws != null)
 			foreach (Transform c in claws) if (c) c.localRotation = clawLocal;
 		// The spin runs between 500 and 200 degrees a second along the cycle; the modulo keeps the
 		// angle within 0..360.
-		clawRotation = (clawRotation + Mathf.LerpUnclamped(500f, 200f, fwa) * dt) % 360f;
+		clawRotation = (clawRotation + Mathf.LerpUnclamped(500f, 200f, clawCycle) * dt) % 360f;
 		clawParent.localScale = Vector3.one * hideCurve;
 		clawParent.localRotation = Quaternion.Euler(0f, 0f, clawRotation);
-		if (orb) orb.localScale = Vector3.Lerp(Vector3.one, Vector3.one * 1.2f, fwa);
+		if (orb) orb.localScale = Vector3.Lerp(Vector3.one, Vector3.one * 1.2f, clawCycle);
 		if (grabberLight) grabberLight.intensity = Mathf.Lerp(0f, grabberLightIntensity, hideCurve);
 	}
 
@@ -1177,14 +1177,14 @@ internal class Rig
 	internal void FlashlightTick(CvBody b, float dt)
 	{
 		// The torch is out only while the body is shown, standing and not tumbling.
-		bool out2 = shown && !b.crouching && !b.Tumbling;
+		bool torchOut = shown && !b.crouching && !b.Tumbling;
 		// The torch hand: up and out while the torch is shown, the poses the player's own arm
 		// holds.
 		if (leftArm)
 		{
-			leftPose = Vector3.Lerp(leftPose, out2 ? leftFlashPose : leftBasePose, 8f * dt);
+			leftPose = Vector3.Lerp(leftPose, torchOut ? leftFlashPose : leftBasePose, 8f * dt);
 			float h = 0f;
-			if (out2 && headLookAt)
+			if (torchOut && headLookAt)
 			{
 				h = headLookAt.eulerAngles.x;
 				if (h > 180f) h -= 360f;
@@ -1197,7 +1197,7 @@ internal class Rig
 		}
 		// The torch kept level.
 		Level(dt);
-		if (flashlight && flashlight.activeSelf != out2) flashlight.SetActive(out2);
+		if (flashlight && flashlight.activeSelf != torchOut) flashlight.SetActive(torchOut);
 	}
 
 	internal void FlashlightFollow(CvBody b, float dt)
@@ -1214,7 +1214,7 @@ internal class Rig
 		{
 			spot.enabled = true;
 			spot.intensity = spotIntensity;
-			Transform spotRot = spot.transform;
+			Transform spotT = spot.transform;
 			Vector3 spotTarget;
 			if (b.hasLookPoint)
 			{
@@ -1228,15 +1228,15 @@ internal class Rig
 					SemiFunc.LayerMaskGetVisionObstruct() & ~LayerMask.GetMask("Player", "Enemy"), QueryTriggerInteraction.Ignore))
 					spotTarget = hit.point;
 				else
-					spotTarget = spotRot.position
+					spotTarget = spotT.position
 						+ (headLookAt ? headLookAt.forward : root.transform.forward) * 15f;
 			}
-			Vector3 spotWant = spotTarget - spotRot.position;
-			Vector3 spotParent = spotRot.parent ? spotRot.parent.forward : flashlight.transform.forward;
+			Vector3 spotWant = spotTarget - spotT.position;
+			Vector3 spotAxis = spotT.parent ? spotT.parent.forward : flashlight.transform.forward;
 			if (spotWant.sqrMagnitude > 0.01f)
 			{
-				spotWant = SemiFunc.ClampDirection(spotWant, spotParent, 45f);
-				spotRot.rotation = Quaternion.Slerp(spotRot.rotation, Quaternion.LookRotation(spotWant), Mathf.Clamp01(10f * dt));
+				spotWant = SemiFunc.ClampDirection(spotWant, spotAxis, 45f);
+				spotT.rotation = Quaternion.Slerp(spotT.rotation, Quaternion.LookRotation(spotWant), Mathf.Clamp01(10f * dt));
 			}
 		}
 		if (halo) halo.enabled = true;
