@@ -103,7 +103,7 @@ namespace CtrlV
 
                 // no level restriction; the prefab goes through the content's own list
                 EnemySetup setup = ScriptableObject.CreateInstance<EnemySetup>();
-                ((UnityEngine.Object)setup).name = PrefabName;
+                setup.name = PrefabName;
                 setup.rarityPreset = rarity.rarityPreset;
                 setup.levelsCompletedCondition = false;
                 setup.levelsCompletedMin = 0;
@@ -113,7 +113,7 @@ namespace CtrlV
                 setup.spawnObjects = new List<PrefabRef>();
 
                 EnemyContent content = ScriptableObject.CreateInstance<EnemyContent>();
-                ((UnityEngine.Object)content).name = PrefabName;
+                content.name = PrefabName;
 
                 // EnemyContent keeps its setup and prefab list in private fields
                 AccessTools.Field(typeof(EnemyContent), "_setup").SetValue(content, setup);
@@ -212,7 +212,7 @@ namespace CtrlV
             UnityEngine.Object.DontDestroyOnLoad(holder);
 
             GameObject prefab = UnityEngine.Object.Instantiate(basePrefab, holder.transform);
-            ((UnityEngine.Object)prefab).name = PrefabName;
+            prefab.name = PrefabName;
 
             EnemyParent parent = prefab.GetComponent<EnemyParent>();
             parent.enemyName = "Ctrl+V";
@@ -273,12 +273,12 @@ namespace CtrlV
                 UnityEngine.Object.DestroyImmediate(alwaysActive.GetComponent<EnemyHunterAlwaysActive>());
                 // The boot particles inside Death Effect go first. Death Effect itself is kept and
                 // handed to the new behaviour.
-                foreach (string dead in new[] { "Shoot Effect", "Hit Effect", "Teleport Effect", "Death Effect/Particle Boot Right", "Death Effect/Particle Boot Left" })
+                foreach (string childPath in new[] { "Shoot Effect", "Hit Effect", "Teleport Effect", "Death Effect/Particle Boot Right", "Death Effect/Particle Boot Left" })
                 {
-                    Transform dt = alwaysActive.Find(dead);
-                    if (dt)
+                    Transform child = alwaysActive.Find(childPath);
+                    if (child)
                     {
-                        UnityEngine.Object.DestroyImmediate(dt.gameObject);
+                        UnityEngine.Object.DestroyImmediate(child.gameObject);
                     }
                 }
                 Transform death = alwaysActive.Find("Death Effect");
@@ -341,7 +341,7 @@ namespace CtrlV
             flashT.SetParent(visuals, false);
             // meshParent points at a new holder whose only renderer is the proxy, which carries
             // the model's material.
-            HarmonyLib.AccessTools.Field(typeof(EnemyHealth), "meshParent").SetValue(root.GetComponent<EnemyHealth>(), flashT);
+            AccessTools.Field(typeof(EnemyHealth), "meshParent").SetValue(root.GetComponent<EnemyHealth>(), flashT);
             GameObject flashProxy = new GameObject("Hurt Flash Proxy");
             flashProxy.transform.SetParent(flashT, false);
             flashProxy.AddComponent<MeshFilter>();
@@ -350,23 +350,23 @@ namespace CtrlV
             flashRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
             // the neck grab point, inactive until enabled at runtime
-            Transform headT = new GameObject("Neck Grab").transform;
-            headT.SetParent(root, false);
-            BoxCollider headCol = headT.gameObject.AddComponent<BoxCollider>();
-            headCol.size = new Vector3(0.25f, 0.2f, 0.2f);
-            headCol.enabled = false;
-            headT.gameObject.tag = "Phys Grab Object";
+            Transform neckT = new GameObject("Neck Grab").transform;
+            neckT.SetParent(root, false);
+            BoxCollider neckCol = neckT.gameObject.AddComponent<BoxCollider>();
+            neckCol.size = new Vector3(0.25f, 0.2f, 0.2f);
+            neckCol.enabled = false;
+            neckT.gameObject.tag = "Phys Grab Object";
             // The tag marks the neck collider as a grab target. The StaticGrabObject on the root
             // points at it for both collision and UI position.
-            StaticGrabObject headGrab = root.gameObject.AddComponent<StaticGrabObject>();
-            headGrab.colliderTransform = headT;
-            headGrab.uiPosition = headT;
+            StaticGrabObject neckGrab = root.gameObject.AddComponent<StaticGrabObject>();
+            neckGrab.colliderTransform = neckT;
+            neckGrab.uiPosition = neckT;
 
             rb.gameObject.AddComponent<CvCartHit>().ai = ai;
-            CvNeck haul = root.gameObject.AddComponent<CvNeck>();
-            haul.ai = ai;
-            haul.grab = headGrab;
-            haul.point = headT;
+            CvNeck neck = root.gameObject.AddComponent<CvNeck>();
+            neck.ai = ai;
+            neck.grab = neckGrab;
+            neck.point = neckT;
 
             CvBody body = visuals.gameObject.AddComponent<CvBody>();
             // Falls back to the rigidbody itself when it has no Visuals Follow child.

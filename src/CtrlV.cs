@@ -149,7 +149,6 @@ namespace CtrlV
             // harder flicker now and then
             glitchTimer -= Time.deltaTime;
             float flicker = 1f;
-            string word = Title;
             // A new roll comes every 0.05 to 0.4 s. 35% of rolls corrupt the title and nudge the
             // box, and the rest restore both. The integer Range excludes its top, so one or two
             // letters change, the same letter may be hit twice, and the space is never replaced.
@@ -168,8 +167,7 @@ namespace CtrlV
                             c[at] = Glyphs[UnityEngine.Random.Range(0, Glyphs.Length)];
                         }
                     }
-                    word = new string(c);
-                    title.text = word;
+                    title.text = new string(c);
                     box.anchoredPosition = new Vector2(
                         UnityEngine.Random.Range(-6f, 6f),
                         -110f + UnityEngine.Random.Range(-2f, 2f));
@@ -195,11 +193,11 @@ namespace CtrlV
 
             Color red = new Color(1f, 0.16f, 0.12f, alpha * flicker);
             title.color = red;
-            string donts = CvPlugin.HackChat.Value ? "chat locked" : "";
-            string mutes = CvPlugin.HackMic.Value ? "nobody can hear you" : "";
+            string chatLine = CvPlugin.HackChat.Value ? "chat locked" : "";
+            string micLine = CvPlugin.HackMic.Value ? "nobody can hear you" : "";
             // The separator appears only when both lockouts are on. With neither, the HUD never
             // shows, since on stays false.
-            sub.text = mutes.Length > 0 && donts.Length > 0 ? mutes + "  ·  " + donts : mutes + donts;
+            sub.text = micLine.Length > 0 && chatLine.Length > 0 ? micLine + "  ·  " + chatLine : micLine + chatLine;
             sub.color = new Color(1f, 0.55f, 0.5f, alpha * 0.8f * flicker);
             bar.color = new Color(0.08f, 0f, 0f, alpha * 0.55f);
         }

@@ -105,11 +105,11 @@ namespace CtrlV
                     r.Add(detour);
                     return r;
                 }
-                Vector3 swizzled = new Vector3(hold.x, up.y, hold.z);
-                if (Fits(swizzled, half) && Clear(up, swizzled, half) && Clear(swizzled, hold, half))
+                Vector3 aboveHold = new Vector3(hold.x, up.y, hold.z);
+                if (Fits(aboveHold, half) && Clear(up, aboveHold, half) && Clear(aboveHold, hold, half))
                 {
                     r.Add(up);
-                    r.Add(swizzled);
+                    r.Add(aboveHold);
                     return r;
                 }
             }

@@ -173,10 +173,10 @@ namespace CtrlV
             {
                 return;
             }
-            Vector3 toBody = origin - seen;
+            Vector3 toCamera = origin - seen;
             // Sight is tested from the seen point back to the camera, with the Player layer
             // removed from the mask and triggers counted as blockers.
-            if (Physics.Raycast(seen, toBody, toBody.magnitude, (int)SemiFunc.LayerMaskGetVisionObstruct() - LayerMask.GetMask("Player"), QueryTriggerInteraction.Collide))
+            if (Physics.Raycast(seen, toCamera, toCamera.magnitude, (int)SemiFunc.LayerMaskGetVisionObstruct() - LayerMask.GetMask("Player"), QueryTriggerInteraction.Collide))
             {
                 return;
             }

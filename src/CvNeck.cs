@@ -103,8 +103,8 @@ public class CvNeck : MonoBehaviour
 			box.center = cp.center;
 			box.size = new Vector3(cp.radius * 2f, cp.height, cp.radius * 2f) * Mathf.Max(s.x, s.y, s.z);
 		}
-		StaticGrabObject strange = src.GetComponent<StaticGrabObject>();
-		if (strange) grab.hoverText = strange.hoverText;
+		StaticGrabObject srcGrab = src.GetComponent<StaticGrabObject>();
+		if (srcGrab) grab.hoverText = srcGrab.hoverText;
 		CvPlugin.Debug($"[Ctrl+V] neck grab ready: layer {LayerMask.LayerToName(point.gameObject.layer)}, tag {point.gameObject.tag}, size {box.size}, trigger {box.isTrigger}");
 	}
 
